@@ -5,10 +5,8 @@ using System.Text;
 using System.Runtime.Remoting;
 using System.Threading;
 using System.Xml;
-using ZENLELIO.MTB.MicNativeCAN;
 using ZENLELIO.MTB.Api;
 using ZENLELIO.MTB.ClientLayer;
-using ZENLELIO.MTB.MicControl.Utilities;
 
 namespace ZENLELIO.MTB.MicControl
 {
@@ -75,7 +73,7 @@ namespace ZENLELIO.MTB.MicControl
 			// -1 means no configuration has been loaded yet; InitFromXML sets the real count.
 			m_MaxPosition = -1;
 			//MTBCmdSetModes für SETPOSITION-Kommando festlegen
-			m_AvailableCmdSetModes["SETPOSITION"] = (MTBCmdSetModes.mtbAsync + MTBCmdSetModes.mtbBlock);
+			m_AvailableCmdSetModes["SETPOSITION"] = (MTBCmdSetModes.mtbAsync | MTBCmdSetModes.mtbBlock);
 		}
 		#endregion
 
@@ -107,12 +105,12 @@ namespace ZENLELIO.MTB.MicControl
 					// can only return when the target method that was called asynchronously has finished executing."
 					try
 					{
-						this.AsyncHelper.FireAndForget(m_UniqueName, fire, new object[] { (short)position });
+						AsyncHelper.FireAndForget(m_UniqueName, fire, new object[] { (short)position });
 					}
 					catch (Exception ex)
 					{
 						MTBPositionChangedEvent -= fire;
-						this.AsyncHelper.TraceEventException(ex,MTBPositionChangedEvent);
+						AsyncHelper.TraceEventException(ex,MTBPositionChangedEvent);
 					}
 				}
 			}
@@ -146,14 +144,14 @@ namespace ZENLELIO.MTB.MicControl
 					// can only return when the target method that was called asynchronously has finished executing."
 					try
 					{
-						this.AsyncHelper.FireAndForget(m_UniqueName, fire, new object[] { targetPosition });
+						AsyncHelper.FireAndForget(m_UniqueName, fire, new object[] { targetPosition });
 						// Expliziter Aufruf in Kombination mit System.MarshalByRefObject (an- und abmelden)
 						RemotingServices.GetObjRefForProxy((MarshalByRefObject)fire.Target);
 					}
 					catch(Exception ex)
 					{
 						MTBTargetPositionChangedEvent -= fire;
-						this.AsyncHelper.TraceEventException(ex,MTBTargetPositionChangedEvent);
+						AsyncHelper.TraceEventException(ex,MTBTargetPositionChangedEvent);
 					}
 				}
 			}
@@ -188,12 +186,12 @@ namespace ZENLELIO.MTB.MicControl
 					// can only return when the target method that was called asynchronously has finished executing."
 					try
 					{
-						this.AsyncHelper.FireAndForget(m_UniqueName, fire, new object[] { (short)position });
+						AsyncHelper.FireAndForget(m_UniqueName, fire, new object[] { (short)position });
 					}
 					catch (Exception ex)
 					{
 						MTBPositionSettledEvent -= fire;
-						this.AsyncHelper.TraceEventException(ex,MTBPositionSettledEvent);
+						AsyncHelper.TraceEventException(ex,MTBPositionSettledEvent);
 					}
 				}
 			}
@@ -218,7 +216,7 @@ namespace ZENLELIO.MTB.MicControl
 				{
 					MTBChangerElementConfigurationChangedHandler changed = (MTBChangerElementConfigurationChangedHandler)pDelegate;
 					ManualResetEvent resetEvent = new ManualResetEvent(false);
-					this.AsyncHelper.FireAcknowledge((Delegate)changed,resetEvent,new object[] { });
+					AsyncHelper.FireAcknowledge((Delegate)changed,resetEvent,new object[] { });
 					events[k++] = resetEvent;
 				}
 
@@ -252,12 +250,12 @@ namespace ZENLELIO.MTB.MicControl
 					// can only return when the target method that was called asynchronously has finished executing."
 					try
 					{
-						this.AsyncHelper.FireAndForget(m_UniqueName, fire, new object[] { });
+						AsyncHelper.FireAndForget(m_UniqueName, fire, new object[] { });
 					}
 					catch (Exception ex)
 					{
 						MTBElementConfigurationFinishedEvent -= fire;
-						this.AsyncHelper.TraceEventException(ex,MTBElementConfigurationFinishedEvent);
+						AsyncHelper.TraceEventException(ex,MTBElementConfigurationFinishedEvent);
 					}
 				}
 			}
@@ -347,7 +345,7 @@ namespace ZENLELIO.MTB.MicControl
 				// class names resolve only to types inside this assembly. The true argument makes
 				// an unknown name throw, and that error is wrapped below.
 				Type t = Type.GetType(
-					string.Format("ZENLELIO.MTB.MicControl.{0}, Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488"
+					string.Format("ZENLELIO.MTB.MicControl.{0}, MicControl, Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488"
 					, clsName
 					, Assembly.GetExecutingAssembly().GetName().Version.ToString()
 					),
@@ -468,7 +466,7 @@ namespace ZENLELIO.MTB.MicControl
 						// Element-Instanz erzeugen
 						args = new object[2] {this,0};
 						t = Type.GetType(
-							string.Format("ZENLELIO.MTB.MicControl.{0}, Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488"
+							string.Format("ZENLELIO.MTB.MicControl.{0}, MicControl, Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488"
 							, klass
 							, Assembly.GetExecutingAssembly().GetName().Version.ToString()
 							),

@@ -10,7 +10,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using System.Collections.Generic;
 
-using MTBTool;
 using ZENLELIO.MTB.ClientLayer;
 using ZENLELIO.MTB.Api;
 using ZENLELIO.MTB.Simulation;

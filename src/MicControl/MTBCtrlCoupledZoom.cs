@@ -104,7 +104,7 @@ namespace ZENLELIO.MTB.MicControl
 				Type ctrlType = 
 					System.Type.GetType (
 								String.Format ( 
-										"ZENLELIO.MTB.MicControl.{0}, Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488", 
+										"ZENLELIO.MTB.MicControl.{0}, MicControl, Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488", 
 										classname, 
 										System.Reflection.Assembly.GetExecutingAssembly ().GetName ().Version
 								               ), 
@@ -129,7 +129,7 @@ namespace ZENLELIO.MTB.MicControl
 				ctrlType = 
 					System.Type.GetType (
 								String.Format ( 
-										"ZENLELIO.MTB.MicControl.{0}, Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488", 
+										"ZENLELIO.MTB.MicControl.{0}, MicControl, Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488", 
 										classname, 
 										System.Reflection.Assembly.GetExecutingAssembly ().GetName ().Version
 								               ), 

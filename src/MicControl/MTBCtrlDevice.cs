@@ -449,6 +449,60 @@ namespace ZENLELIO.MTB.MicControl
             m_SysMutex.ReleaseMutex();
         }
 
+		/// <summary>
+		/// Connects the device's port with the settings of its configuration and takes its process
+		/// IDs. A dummy device (PortType None) has no port. A device that another server process
+		/// holds, or whose port cannot be opened, is not connected.
+		/// </summary>
+		public bool Connect()
+		{
+			if (m_PortType == CZCom_PortType.eCZCom_PortType_None)
+				return true;
+
+			if (!AllocateDevice())
+				return false;
+
+			try
+			{
+				m_CanPort.Connect(m_PortType, m_PortNo, m_PortBaud, m_RTSCTS, m_PortAddr, m_DataBits,
+					(CZCom_Parity)m_Parity, (CZCom_Stopbits)m_StopBits);
+			}
+			catch
+			{
+				ReleaseDevice();
+				return false;
+			}
+			m_CanPort.ReceivedCANMessage += OnCanMessageReceived;
+			m_CanPort.ReceivedCANMessageSync += OnCanMessageReceivedSync;
+			m_CanPort.Error += OnCanError;
+
+			m_ProcessIDs = new ProcessIDs(m_CanPort);
+			m_CanProcID = m_ProcessIDs.RequestID();
+			return true;
+		}
+
+		/// <summary>
+		/// Stops the monitoring and gives back what Connect took.
+		/// </summary>
+		public bool Disconnect()
+		{
+			if (m_Monitor != null)
+				m_Monitor.Stop();
+
+			if (m_ProcessIDs == null)
+				return true;
+
+			m_CanPort.ReceivedCANMessage -= OnCanMessageReceived;
+			m_CanPort.ReceivedCANMessageSync -= OnCanMessageReceivedSync;
+			m_CanPort.Error -= OnCanError;
+			m_ProcessIDs.ReleaseToServer();
+			m_ProcessIDs = null;
+			m_CanProcID = 0;
+			m_CanPort.Disconnect(0);
+			ReleaseDevice();
+			return true;
+		}
+
 		public override MTBClientManager MTBClientMgr
 		{
 			get { return m_Root.MTBClientMgr; }
@@ -681,7 +735,7 @@ namespace ZENLELIO.MTB.MicControl
 								if(!Boolean.Parse (active.InnerXml))
 									continue;
 							Class  	= XmlComp.Attributes["Class"].InnerXml;
-							clType 	= Type.GetType(string.Format("ZENLELIO.MTB.MicControl.{0}, Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488", Class, Assembly.GetExecutingAssembly().GetName().Version), true);
+							clType 	= Type.GetType(string.Format("ZENLELIO.MTB.MicControl.{0}, MicControl, Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488", Class, Assembly.GetExecutingAssembly().GetName().Version), true);
 							MTBComp = (MTBCtrlComponent)Activator.CreateInstance(clType, InArgs);
 
 							compareMicComp = null;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using ZENLELIO.MTB.MicNativeCAN;
 using ZENLELIO.MTB.Api;
 using ZENLELIO.MTB.ClientLayer;
 
@@ -191,14 +190,14 @@ namespace ZENLELIO.MTB.MicControl
 					// can only return when the target method that was called asynchronously has finished executing."
 					try
 					{
-						this.AsyncHelper.FireAndForget(m_UniqueName, fire, new object[] { level });
+						AsyncHelper.FireAndForget(m_UniqueName, fire, new object[] { level });
 					}
 					catch (Exception ex)
 					{
 						// A subscriber whose invocation throws is removed permanently from the
 						// event, so it receives no further notifications.
 						MTBLevelChangedEvent -= fire;
-						this.AsyncHelper.TraceEventException(ex,MTBLevelChangedEvent);
+						AsyncHelper.TraceEventException(ex,MTBLevelChangedEvent);
 					}
 				}
 			}
@@ -242,12 +241,12 @@ namespace ZENLELIO.MTB.MicControl
 					// can only return when the target method that was called asynchronously has finished executing."
 					try
 					{
-						this.AsyncHelper.FireAndForget(m_UniqueName, fire, new object[] { scaledPositions, level });
+						AsyncHelper.FireAndForget(m_UniqueName, fire, new object[] { scaledPositions, level });
 					}
 					catch (Exception ex)
 					{
 						MTBLevelPositionChangedEvent -= fire;
-						this.AsyncHelper.TraceEventException(ex,MTBLevelPositionChangedEvent);
+						AsyncHelper.TraceEventException(ex,MTBLevelPositionChangedEvent);
 					}
 				}
 			}
@@ -280,12 +279,12 @@ namespace ZENLELIO.MTB.MicControl
 					// can only return when the target method that was called asynchronously has finished executing."
 					try
 					{
-						this.AsyncHelper.FireAndForget(m_UniqueName, fire, new object[] { isWarmingUp});
+						AsyncHelper.FireAndForget(m_UniqueName, fire, new object[] { isWarmingUp});
 					}
 					catch (Exception ex)
 					{
 						MTBWarmingUpChangedEvent -= fire;
-						this.AsyncHelper.TraceEventException(ex,MTBWarmingUpChangedEvent);
+						AsyncHelper.TraceEventException(ex,MTBWarmingUpChangedEvent);
 					}
 				}
 			}

@@ -7,7 +7,6 @@ using System.Xml;
 using ZENLELIO.MTB.Api;
 using ZENLELIO.MTB.ConfigControl;
 using ZENLELIO.MTB.ClientLayer;
-using MTBSimulation;
 
 namespace ZENLELIO.MTB.MicControl
 {
@@ -233,7 +232,7 @@ namespace ZENLELIO.MTB.MicControl
 					Assembly assembly = Assembly.GetExecutingAssembly();
 					// Class names resolve only inside ZENLELIO.MTB.MicControl with the executing
 					// assembly's version, so device classes must live in that signed assembly.
-					Type TypeDevice = Type.GetType(string.Format("ZENLELIO.MTB.MicControl.{0}, Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488", strClassName, assembly.GetName().Version), true);
+					Type TypeDevice = Type.GetType(string.Format("ZENLELIO.MTB.MicControl.{0}, MicControl, Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488", strClassName, assembly.GetName().Version), true);
 					object[] constructorArgs = new object[] {this};
 					// Every device class needs a constructor taking this root as its only
 					// argument.
