@@ -321,6 +321,11 @@ namespace ZENLELIO.MTB.Api
 		{
 			get;
 		}
+
+		/// <summary>
+		/// Reads the trigger settings from the hardware.
+		/// </summary>
+		bool InitFromHardware();
 	}
 
 	/// <summary>
