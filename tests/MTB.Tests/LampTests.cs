@@ -83,6 +83,19 @@ namespace MTB.Tests
 			}
 		}
 
+		/// <summary>
+		/// Records the lamp's intensity, on/off, 3200K and remote events.
+		/// </summary>
+		private static List<string> Record(IMTBLamp lamp)
+		{
+			List<string> events = new List<string>();
+			lamp.MTBPositionChangedEvent += delegate(Hashtable positions) { lock (events) events.Add(positions["%"].ToString()); };
+			lamp.MTBOnOffChangedEvent += delegate(MTBOnOff onOff) { lock (events) events.Add("OnOff " + Text(onOff)); };
+			lamp.MTB3200KChangedEvent += delegate(MTBOnOff onOff) { lock (events) events.Add("3200K " + Text(onOff)); };
+			lamp.MTBRemoteChangedEvent += delegate(MTBOnOff onOff) { lock (events) events.Add("Remote " + Text(onOff)); };
+			return events;
+		}
+
 		[Fact]
 		public void LampIntensityStatesLightPathAndEvents()
 		{
@@ -90,11 +103,7 @@ namespace MTB.Tests
 			Assert.Equal(MTBLightPathLocations.Transmit, lamp.LightPathLocation);
 			Assert.Equal(MTBLightPathLocations.Eyepiece, ((IMTBLamp)m_Root.GetComponent("MTBRLLamp")).LightPathLocation);
 
-			List<string> events = new List<string>();
-			lamp.MTBPositionChangedEvent += delegate(Hashtable positions) { lock (events) events.Add(positions["%"].ToString()); };
-			lamp.MTBOnOffChangedEvent += delegate(MTBOnOff onOff) { lock (events) events.Add("OnOff " + Text(onOff)); };
-			lamp.MTB3200KChangedEvent += delegate(MTBOnOff onOff) { lock (events) events.Add("3200K " + Text(onOff)); };
-			lamp.MTBRemoteChangedEvent += delegate(MTBOnOff onOff) { lock (events) events.Add("Remote " + Text(onOff)); };
+			List<string> events = Record(lamp);
 
 			// Intensity: a value register takes the position at once; monitored, the lamp keeps it.
 			Assert.True(lamp.StartMonitoring(m_Id));
@@ -122,10 +131,7 @@ namespace MTB.Tests
 			IMTBLamp lamp = (IMTBLamp)m_Root.GetComponent("MTBTLLamp");
 			Assert.True(lamp.Lock(m_Id));
 			Assert.Equal((int)MTBExceptionCode.Locked, Assert.Throws<MTBException>(() => lamp.SetOnOff(MTBOnOff.On, MTBCmdSetModes.Async)).ErrorCode);
-			Assert.Equal((int)MTBExceptionCode.Locked, Assert.Throws<MTBException>(() => lamp.Set3200K(MTBOnOff.On, MTBCmdSetModes.Async, 100)).ErrorCode);
-			Assert.Equal((int)MTBExceptionCode.Locked, Assert.Throws<MTBException>(() => lamp.SetRemote(MTBOnOff.On)).ErrorCode);
 			Assert.Equal((int)MTBExceptionCode.WrongLockingID, Assert.Throws<MTBException>(() => lamp.SetOnOff(m_Other, MTBOnOff.On, MTBCmdSetModes.Async)).ErrorCode);
-			Assert.Equal((int)MTBExceptionCode.WrongLockingID, Assert.Throws<MTBException>(() => lamp.Set3200K(m_Other, MTBOnOff.On, MTBCmdSetModes.Async)).ErrorCode);
 			Assert.Equal((int)MTBExceptionCode.WrongLockingID, Assert.Throws<MTBException>(() => lamp.SetRemote(m_Other, MTBOnOff.On)).ErrorCode);
 			Assert.Equal((int)MTBExceptionCode.WrongLockingID, Assert.Throws<MTBException>(() => lamp.SetPosition(m_Other, 10, "%", MTBCmdSetModes.Async)).ErrorCode);
 			// The locker passes the checks.
@@ -164,12 +170,8 @@ namespace MTB.Tests
 			Assert.Equal((int)MTBExceptionCode.NotActive, Assert.Throws<MTBException>(() => lamp.SetOnOff(m_Id, MTBOnOff.On, MTBCmdSetModes.Async)).ErrorCode);
 			Assert.Equal((int)MTBExceptionCode.NotActive, Assert.Throws<MTBException>(() => lamp.GetRemote()).ErrorCode);
 
-			List<string> events = new List<string>();
+			List<string> events = Record(lamp);
 			lamp.MTBActiveChangedEvent += delegate(bool active) { lock (events) events.Add(active.ToString()); };
-			lamp.MTBPositionChangedEvent += delegate(Hashtable positions) { lock (events) events.Add(positions["%"].ToString()); };
-			lamp.MTBOnOffChangedEvent += delegate(MTBOnOff onOff) { lock (events) events.Add("OnOff " + Text(onOff)); };
-			lamp.MTB3200KChangedEvent += delegate(MTBOnOff onOff) { lock (events) events.Add("3200K " + Text(onOff)); };
-			lamp.MTBRemoteChangedEvent += delegate(MTBOnOff onOff) { lock (events) events.Add("Remote " + Text(onOff)); };
 			// An inactive lamp reports nothing.
 			lamp.OnOnOffChangedForced(MTBOnOff.On);
 

@@ -157,12 +157,13 @@ namespace MTB.Tests
 			DriverManager manager = new DriverManager(m_Device);
 			Assert.True(manager.FinishInitialization());
 			List<string> events = new List<string>();
-			manager.MTBParfocalCorrectionChangedEvent += delegate(MTBOnOff onOff) { lock (events) events.Add("Parfocal " + LampTests.Text(onOff)); };
-			manager.MTBLightManagerTemporaryOnOffChangedEvent += delegate(MTBOnOff onOff) { lock (events) events.Add("Temporary " + LampTests.Text(onOff)); };
-			manager.MTBDazzleProtectionOnOffChangedEvent += delegate(MTBOnOff onOff) { lock (events) events.Add("Dazzle " + LampTests.Text(onOff)); };
-			manager.MTBCondenserFocusingOnOffChangedEvent += delegate(MTBOnOff onOff) { lock (events) events.Add("Condenser " + LampTests.Text(onOff)); };
-			manager.MTBCurrentFeedOnOffChangedEvent += delegate(MTBOnOff onOff) { lock (events) events.Add("Feed " + LampTests.Text(onOff)); };
-			manager.MTBLoadWorkCouplingOnOffChangedEvent += delegate(MTBOnOff onOff) { lock (events) events.Add("Coupling " + LampTests.Text(onOff)); };
+			Action<string, MTBOnOff> add = delegate(string feature, MTBOnOff onOff) { lock (events) events.Add(feature + " " + LampTests.Text(onOff)); };
+			manager.MTBParfocalCorrectionChangedEvent += onOff => add("Parfocal", onOff);
+			manager.MTBLightManagerTemporaryOnOffChangedEvent += onOff => add("Temporary", onOff);
+			manager.MTBDazzleProtectionOnOffChangedEvent += onOff => add("Dazzle", onOff);
+			manager.MTBCondenserFocusingOnOffChangedEvent += onOff => add("Condenser", onOff);
+			manager.MTBCurrentFeedOnOffChangedEvent += onOff => add("Feed", onOff);
+			manager.MTBLoadWorkCouplingOnOffChangedEvent += onOff => add("Coupling", onOff);
 			manager.MTBKeyFunctionsExecuteEvent += delegate(int key) { lock (events) events.Add("Key " + key); };
 			manager.MTBKeyFunctionsLabelChangedEvent += delegate(int key, string label) { lock (events) events.Add("Label " + key + " " + label); };
 
