@@ -178,6 +178,11 @@ namespace ZENLELIO.MTB.Api
 		{
 			get;
 		}
+
+		/// <summary>
+		/// Releases the value (nothing to release today).
+		/// </summary>
+		void Dispose();
 	}
 
 	/// <summary>
@@ -208,6 +213,11 @@ namespace ZENLELIO.MTB.Api
 		{
 			get;
 		}
+
+		/// <summary>
+		/// Releases the value (nothing to release today).
+		/// </summary>
+		void Dispose();
 	}
 
 	/// <summary>
@@ -300,6 +310,11 @@ namespace ZENLELIO.MTB.Api
 		{
 			get;
 		}
+
+		/// <summary>
+		/// Releases the value (nothing to release today).
+		/// </summary>
+		void Dispose();
 	}
 
 	/// <summary>
