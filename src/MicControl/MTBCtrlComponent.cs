@@ -152,9 +152,10 @@ namespace ZENLELIO.MTB.MicControl
 			m_ObservationPathNode.Remove();
 			m_TransmittedLightPathNode.Remove();
 			m_ReflectedLightPathNode.Remove();
-			// The update runs after the removal, so it reaches whichever successors remain linked
-			// to this node's observation path node.
-			UpdateTotalMagnification(currentMagnParams);
+			// The update runs after the removal and goes to the successors themselves, so they get
+			// the predecessor's magnification without this component's own factor.
+			foreach (MTBLightPathNode.NodeInfo successor in m_ObservationPathNode.GetSuccessors())
+				successor.CtrlComponent.UpdateTotalMagnification(currentMagnParams);
 		}
 
 		#region Functions
