@@ -1,6 +1,7 @@
 /*
  * Named shared memory that server processes on one machine use to exchange state (the list of
- * allocated devices). Backed by System.IO.MemoryMappedFiles.
+ * allocated devices). Backed by a file of that name in the temp directory, mapped with
+ * System.IO.MemoryMappedFiles: Mono's named maps are not shared between processes, a mapped file is.
  */
 using System;
 using System.IO;
@@ -28,14 +29,19 @@ namespace ThreadMessaging
 		}
 
 		/// <summary>
-		/// Opens the map of that name, creating it with size bytes when no process has it yet.
+		/// Opens the map of that name, creating it with size bytes (zeroed) when no process has it yet.
 		/// </summary>
 		public static MemoryMappedFile CreateFile(string name, FileAccess access, int size)
 		{
 			try
 			{
-				return new MemoryMappedFile(Mmf.MemoryMappedFile.CreateOrOpen(name, size,
-					access == FileAccess.ReadWrite ? Mmf.MemoryMappedFileAccess.ReadWrite : Mmf.MemoryMappedFileAccess.Read));
+				FileStream stream = new FileStream(Path.Combine(Path.GetTempPath(), name), FileMode.OpenOrCreate,
+					System.IO.FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete);
+				if (stream.Length < size)
+					stream.SetLength(size);
+				return new MemoryMappedFile(Mmf.MemoryMappedFile.CreateFromFile(stream, null, size,
+					access == FileAccess.ReadWrite ? Mmf.MemoryMappedFileAccess.ReadWrite : Mmf.MemoryMappedFileAccess.Read,
+					HandleInheritability.None, false));
 			}
 			catch (Exception)
 			{
