@@ -169,6 +169,18 @@ namespace ZENLELIO.MTB.Api
 		/// </summary>
 		void ConfigChanged();
 
+		/// <summary>
+		/// Lends the client a CAN server port (CZCANSRVLib.Port) under its ID and an instance ID;
+		/// its events come through the CanSrv* events.
+		/// </summary>
+		object GetCanServer(string clientID, string instanceID);
+
+		/// <summary>
+		/// Lends the client a CAN server monitor (CZCANSRVLib.Monitor); its reports come through the
+		/// Monitor* events.
+		/// </summary>
+		object GetCanServerMonitor(string clientID, string instanceID);
+
 		void ReleaseCanServer(string clientID, string instanceID);
 
 		void ReleaseCanServerMonitor(string clientID, string instanceID);

@@ -845,8 +845,8 @@ namespace ZENLELIO.MTB.ConfigControl
 			{
 				port.Disconnect(0);
 				// The COM reference count is driven to zero so the runtime callable wrapper lets
-				// go of the COM object immediately.
-				while (Marshal.ReleaseComObject(port) > 0){}
+				// go of the COM object immediately (a managed port holds no COM reference).
+				while (Marshal.IsComObject(port) && Marshal.ReleaseComObject(port) > 0){}
 			}
 			// Removing a key that is not present has no effect on a Hashtable.
 			m_CanPorts.Remove(key);
@@ -875,7 +875,9 @@ namespace ZENLELIO.MTB.ConfigControl
 			CZCANSRVLib.Monitor monitor = (CZCANSRVLib.Monitor)m_CanPortMonitors[key];
 			if (monitor != null)
 			{
-				while (Marshal.ReleaseComObject(monitor) > 0){}
+				while (Marshal.IsComObject(monitor) && Marshal.ReleaseComObject(monitor) > 0){}
+				if (monitor is System.IDisposable)
+					((System.IDisposable)monitor).Dispose();
 			}
 			m_CanPortMonitors.Remove(key);
 		}

@@ -32,6 +32,15 @@ namespace MTB.Tests
 		}
 
 		/// <summary>
+		/// Copies the components file shipped with the sample configuration into the directory.
+		/// </summary>
+		public static void InstallComponents()
+		{
+			File.Copy(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Configuration", "MTBComponents.xml"),
+				Path.Combine(Directory, "MTBComponents.xml"), true);
+		}
+
+		/// <summary>
 		/// A dummy device (no port) holding the given components.
 		/// </summary>
 		public static string DummyDevice(string componentsXml)
