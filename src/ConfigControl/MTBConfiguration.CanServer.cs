@@ -25,8 +25,6 @@ namespace ZENLELIO.MTB.ConfigControl
 					new object[] {clientID});
 			}
 
-			if (m_CanPorts == null)
-				m_CanPorts = new Hashtable();
 			string key = clientID + instanceID;
 			Port port = (Port)m_CanPorts[key];
 			if (port == null)
@@ -60,8 +58,6 @@ namespace ZENLELIO.MTB.ConfigControl
 					new object[] {clientID});
 			}
 
-			if (m_CanPortMonitors == null)
-				m_CanPortMonitors = new Hashtable();
 			string key = clientID + instanceID;
 			CZCANSRVLib.Monitor monitor = (CZCANSRVLib.Monitor)m_CanPortMonitors[key];
 			if (monitor == null)

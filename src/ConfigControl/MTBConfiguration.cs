@@ -28,11 +28,11 @@ namespace ZENLELIO.MTB.ConfigControl
 		private List<List<int>> m_AlternativeUSBProductIDs;
 
 		private string m_CanPort0ID = string.Empty;
-		private Hashtable m_CanPorts;
+		private Hashtable m_CanPorts = new Hashtable();
 		private int m_CanPort0References;
 		
 		private string m_CanPortMonitor0ID = string.Empty;
-		private Hashtable m_CanPortMonitors;
+		private Hashtable m_CanPortMonitors = new Hashtable();
 		private int m_CanPortMonitor0References;
 
 		public MTBConfiguration(MTBClientManager clientMgr)

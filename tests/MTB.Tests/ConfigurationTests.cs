@@ -34,7 +34,7 @@ namespace MTB.Tests
 					File.Delete(file);
 		}
 
-		private static string Path7(string name)
+		private static string InDirectory(string name)
 		{
 			return Path.Combine(TestConfiguration.Directory, name);
 		}
@@ -44,8 +44,8 @@ namespace MTB.Tests
 		{
 			Assert.StartsWith("<MTBConfiguration Name=\"Test\"><Devices><Device Name=\"MTBDummyDevice\"", m_Configuration.ReadActiveConfiguration());
 
-			File.WriteAllText(Path7("Included.xml"), "<Devices>\n  <Device Name='Included'/>\n</Devices>\n");
-			string active = File.ReadAllText(Path7("Active Configuration.xml"));
+			File.WriteAllText(InDirectory("Included.xml"), "<Devices>\n  <Device Name='Included'/>\n</Devices>\n");
+			string active = File.ReadAllText(InDirectory("Active Configuration.xml"));
 			m_Configuration.WriteConfiguration(active.Replace("<Devices>", "<Devices><!-- a comment -->" +
 				"<MTBInclude File='Included.xml' Parent='Devices/*'/><MTBInclude File='Missing\\Devices.xml' Parent='Devices/*' Optional='true'/>"));
 			string configuration = m_Configuration.ReadConfiguration();
@@ -59,7 +59,7 @@ namespace MTB.Tests
 		[Fact]
 		public void FaultyActiveConfigurationsEndInTheirOwnErrors()
 		{
-			string path = Path7("Active Configuration.xml");
+			string path = InDirectory("Active Configuration.xml");
 			string active = File.ReadAllText(path);
 			string version = "<MTBVersion>" + MTBConnectionCenter.CallingAssemblyVersion + "</MTBVersion>";
 
@@ -106,14 +106,14 @@ namespace MTB.Tests
 			m_Configuration.WriteComponentsFile("<MTBComponents><FileVersion>3</FileVersion></MTBComponents>", "Mine.xml");
 			m_Configuration.WriteComponentsFile("<MTBComponents><FileVersion>4</FileVersion></MTBComponents>", "Mine.xml");
 			Assert.Contains("<FileVersion>4</FileVersion>", m_Configuration.ReadComponentsFile("Mine.xml"));
-			Assert.Contains("<FileVersion>2</FileVersion>", File.ReadAllText(Path7("Mine.xml.001")));
-			Assert.Contains("<FileVersion>3</FileVersion>", File.ReadAllText(Path7("Mine.xml.002")));
+			Assert.Contains("<FileVersion>2</FileVersion>", File.ReadAllText(InDirectory("Mine.xml.001")));
+			Assert.Contains("<FileVersion>3</FileVersion>", File.ReadAllText(InDirectory("Mine.xml.002")));
 
 			// A failed write puts the file back.
 			MTBException e = Assert.Throws<MTBException>(() => m_Configuration.WriteComponentsFile("<MTBComponents>", "Mine.xml"));
 			Assert.Equal((int)MTBExceptionCode.E_SAVEFAILED, e.ErrorCode);
 			Assert.Equal(4, m_Configuration.GetComponentsFileVersion("Mine.xml"));
-			Assert.False(File.Exists(Path7("Mine.xml.003")));
+			Assert.False(File.Exists(InDirectory("Mine.xml.003")));
 
 			Assert.Throws<ArgumentException>(() => m_Configuration.ReadComponentsFile("../Mine.xml"));
 			Assert.Throws<ArgumentException>(() => m_Configuration.WriteComponentsFile("<MTBComponents/>", "../Mine.xml"));
@@ -133,7 +133,7 @@ namespace MTB.Tests
 			node = m_Configuration.ReadXMLComponentsNode(null, "Plan 40x/0.75");
 			Assert.Equal("Objective40x", node.Attributes["Name"].Value);
 			Assert.Null(m_Configuration.ReadXMLComponentsNode(null, "Plan 63x"));
-			Assert.Null(m_Configuration.ReadXMLComponentsNode(Path7("Missing.xml"), "Plan 40x/0.75"));
+			Assert.Null(m_Configuration.ReadXMLComponentsNode(InDirectory("Missing.xml"), "Plan 40x/0.75"));
 		}
 	}
 }
