@@ -40,11 +40,8 @@ namespace MTB.Tests
 				"<Component Name='MTBCoupledZoom' Class='MTBCtrlCoupledZoom' MTBId='MTBCoupledZoom'><Motorization>1</Motorization>" +
 				Servo("ObservationZoom", "MTBObservationZoom", 1) + Servo("IlluminationZoom", "MTBIlluminationZoom", 1) + "</Component>"));
 			m_Center = new MTBConnectionCenter();
-			m_Center.Login("en-US", out m_ID);
+			m_Root = TestConfiguration.Start(m_Center, out m_ID);
 			m_Center.Login("en-US", out m_Other);
-			m_Center.Init(m_ID);
-			Thread.Sleep(500);
-			m_Root = m_Center.GetRoot(m_ID);
 		}
 
 		public void Dispose()

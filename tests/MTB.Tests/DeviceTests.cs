@@ -52,10 +52,7 @@ namespace MTB.Tests
 		{
 			TestConfiguration.WriteDevices(devicesXml);
 			m_Center = new MTBConnectionCenter();
-			m_Center.Login("en-US", out id);
-			m_Center.Init(id);
-			Thread.Sleep(500);
-			return m_Center.GetRoot(id);
+			return TestConfiguration.Start(m_Center, out id);
 		}
 
 		[Fact]

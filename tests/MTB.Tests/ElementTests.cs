@@ -72,10 +72,7 @@ namespace MTB.Tests
 		{
 			TestConfiguration.WriteDevices(TestConfiguration.DummyDevice(components));
 			m_Center = new MTBConnectionCenter();
-			m_Center.Login("en-US", out m_ID);
-			m_Center.Init(m_ID);
-			Thread.Sleep(500);
-			return m_Center.GetRoot(m_ID);
+			return TestConfiguration.Start(m_Center, out m_ID);
 		}
 
 		[Fact]

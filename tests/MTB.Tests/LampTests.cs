@@ -36,10 +36,7 @@ namespace MTB.Tests
 				Continual("MTBFluorescenceLamp", "MTBCtrlFluorescenceLamp", "") +
 				Continual("MTBIncubationSensor", "MTBCtrlIncubationSensor", "")));
 			m_Center = new MTBConnectionCenter();
-			m_Center.Login("en-US", out m_Id);
-			m_Center.Init(m_Id);
-			Thread.Sleep(500);
-			m_Root = m_Center.GetRoot(m_Id);
+			m_Root = TestConfiguration.Start(m_Center, out m_Id);
 			m_Center.Login("en-US", out m_Other);
 			m_Center.Init(m_Other);
 		}

@@ -29,10 +29,7 @@ namespace MTB.Tests
 				Port("MTBCameraAdapter", "CameraAdapter", "MTBTubeLens", "<Magnification>0.5</Magnification><Camera><CameraId>Cam1</CameraId></Camera>") +
 				Port("MTBDigiport", "Digiport", "MTBTubeLens", "<FocalLength>60</FocalLength>")));
 			m_Center = new MTBConnectionCenter();
-			m_Center.Login("en-US", out m_ID);
-			m_Center.Init(m_ID);
-			Thread.Sleep(500);
-			m_Root = m_Center.GetRoot(m_ID);
+			m_Root = TestConfiguration.Start(m_Center, out m_ID);
 		}
 
 		private static string Port(string name, string klass, string predecessor, string values)

@@ -33,10 +33,7 @@ namespace MTB.Tests
 				"<Component Name='MTBBeamCombiner' Class='MTBCtrlBeamCombiner' MTBId='MTBBeamCombiner'><Wavelength>488</Wavelength></Component>" +
 				"<Component Name='MTBBeamCombiner2' Class='MTBCtrlBeamCombiner' MTBId='MTBBeamCombiner2'><Wavelength>-5</Wavelength></Component>"));
 			m_Center = new MTBConnectionCenter();
-			m_Center.Login("en-US", out m_Id);
-			m_Center.Init(m_Id);
-			Thread.Sleep(500);
-			m_Root = m_Center.GetRoot(m_Id);
+			m_Root = TestConfiguration.Start(m_Center, out m_Id);
 			m_Center.Login("en-US", out m_Other);
 			m_Center.Init(m_Other);
 			m_Device = ((MTBCtrlComponent)m_Root.GetComponent("MTBFocus")).Device;

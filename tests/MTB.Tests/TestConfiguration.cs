@@ -1,6 +1,9 @@
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using ZENLELIO.MTB.Api;
+using ZENLELIO.MTB.ClientLayer;
 
 // The server keeps its state in statics (configuration directory, resource culture), so the tests
 // run one after another.
@@ -38,6 +41,19 @@ namespace MTB.Tests
 		{
 			File.Copy(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Configuration", "MTBComponents.xml"),
 				Path.Combine(Directory, "MTBComponents.xml"), true);
+		}
+
+		/// <summary>
+		/// Logs a client in and gets the root as a client does.
+		/// </summary>
+		public static IMTBRoot Start(MTBConnectionCenter center, out string id)
+		{
+			center.Login("en-US", out id);
+			center.Init(id);
+			// The start that Init begins waits for the hub's lock; a remote client's next call comes
+			// later than an in-process one, so give the start time to take the lock first.
+			Thread.Sleep(500);
+			return center.GetRoot(id);
 		}
 
 		/// <summary>
