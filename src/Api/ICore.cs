@@ -175,6 +175,10 @@ namespace ZENLELIO.MTB.Api
 	/// </summary>
 	public interface IMTBDevice : IMTBBase
 	{
+		bool Connect();
+
+		bool Disconnect();
+
 		int CanNodeAddress
 		{
 			get;
