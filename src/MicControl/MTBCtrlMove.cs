@@ -129,8 +129,7 @@ namespace ZENLELIO.MTB.MicControl
 			//Checks, if an Config Update was required
 			if (toCompare != null) {
 				MTBCtrlMove mtbCompare = (MTBCtrlMove)toCompare;
-				// Reference comparison of the scale collections, so a freshly read configuration
-				// is treated as changed unless the same object is shared.
+				// The scale collections are compared by value: unit, factor, offset and AD range.
 				if (m_SpeedScales != mtbCompare.m_SpeedScales || m_SpeedDefaultUnit != mtbCompare.m_SpeedDefaultUnit)
 					m_ConfigurationHasChanged = true;
 			}

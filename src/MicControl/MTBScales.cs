@@ -94,6 +94,43 @@ namespace ZENLELIO.MTB.MicControl
 		{
 			return (int) Math.Round((value - m_Offset) / m_ScaleFac);
 		}
+
+		/// <summary>
+		/// object.Equals is used for the null checks so they do not call this operator again; two
+		/// nulls are equal, one null is not.
+		/// </summary>
+		public static bool operator ==(MTBScale left, MTBScale right)
+		{
+			if (object.Equals(left, null))
+			{
+				return object.Equals(right, null);
+			}
+			return left.Equals(right);
+		}
+
+		public static bool operator !=(MTBScale left, MTBScale right)
+		{
+			return !(left == right);
+		}
+
+		/// <summary>
+		/// Two scales are equal when unit, factor, offset and AD range match.
+		/// </summary>
+		public override bool Equals(object obj)
+		{
+			MTBScale other = obj as MTBScale;
+			if (object.Equals(other, null))
+			{
+				return false;
+			}
+			return m_Unit == other.m_Unit && m_ScaleFac == other.m_ScaleFac && m_Offset == other.m_Offset &&
+				m_MinADValue == other.m_MinADValue && m_MaxADValue == other.m_MaxADValue;
+		}
+
+		public override int GetHashCode()
+		{
+			return (m_Unit == null ? 0 : m_Unit.GetHashCode()) ^ m_ScaleFac.GetHashCode() ^ m_Offset.GetHashCode() ^ m_MinADValue ^ m_MaxADValue;
+		}
 	}
 
 	/// <summary>
@@ -105,6 +142,51 @@ namespace ZENLELIO.MTB.MicControl
 
 		public MTBScales()
 		{
+		}
+
+		public static bool operator ==(MTBScales left, MTBScales right)
+		{
+			if (object.Equals(left, null))
+			{
+				return object.Equals(right, null);
+			}
+			return left.Equals(right);
+		}
+
+		public static bool operator !=(MTBScales left, MTBScales right)
+		{
+			return !(left == right);
+		}
+
+		/// <summary>
+		/// Two scale sets are equal when they hold the same units with equal scales, so two reads
+		/// of the same configuration compare as equal.
+		/// </summary>
+		public override bool Equals(object obj)
+		{
+			MTBScales other = obj as MTBScales;
+			if (object.Equals(other, null) || m_Scales.Count != other.m_Scales.Count)
+			{
+				return false;
+			}
+			for (int index = 0; index < m_Scales.Count; index++)
+			{
+				if (GetByIndex(index) != other.GetByIndex(index))
+				{
+					return false;
+				}
+			}
+			return true;
+		}
+
+		public override int GetHashCode()
+		{
+			int hash = 0;
+			foreach (MTBScale scale in m_Scales.Values)
+			{
+				hash ^= scale.GetHashCode();
+			}
+			return hash;
 		}
 
 		/// <summary>

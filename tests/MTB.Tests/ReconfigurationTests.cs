@@ -16,6 +16,18 @@ namespace MTB.Tests
 
 		private MTBConnectionCenter m_Center;
 
+		/// <summary>
+		/// A focus axis with speed scales (compared by MTBCtrlMove) and position speed scales
+		/// (compared by MTBCtrlAxis).
+		/// </summary>
+		private static string Focus(string positionSpeedFactor)
+		{
+			return "<Component Name='MTBFocus' Class='MTBCtrlAxis' MTBId='MTBFocus'><Motorization>1</Motorization>" +
+				"<PositionScales DefaultUnit='um'><ADRange Min='0' Max='100000' MaxDeviation='4' TypDeviation='2'/><Scale Unit='um' Factor='0.1'/></PositionScales>" +
+				"<SpeedScales DefaultUnit='um/s'><ADRange Min='1' Max='1000'/><Scale Unit='um/s' Factor='1' Offset='2'/><Scale Unit='mm/s' Factor='0.001'/></SpeedScales>" +
+				"<PositionSpeedScales DefaultUnit='um/s'><ADRange Min='1' Max='1000'/><Scale Unit='um/s' Factor='" + positionSpeedFactor + "'/></PositionSpeedScales></Component>";
+		}
+
 		public void Dispose()
 		{
 			m_Center.Dispose();
@@ -64,21 +76,27 @@ namespace MTB.Tests
 		}
 
 		[Fact]
-		public void UnchangedConfigurationRaisesOnlyTheConfigurationEvent()
+		public void UnchangedConfigurationRaisesOnlyTheConfigurationEventAndChangedScalesCount()
 		{
 			string id;
-			IMTBRoot root = Start(TestConfiguration.DummyDevice(Object + Changer(1)), out id);
+			IMTBRoot root = Start(TestConfiguration.DummyDevice(Object + Changer(1) + Focus("1")), out id);
 			IMTBConfiguration configuration = m_Center.GetConfiguration(id);
-			bool rootEvent = false;
+			string[] changed = null;
+			ManualResetEvent rootEvent = new ManualResetEvent(false);
 			ManualResetEvent configurationEvent = new ManualResetEvent(false);
-			root.MTBConfigChanged += delegate { rootEvent = true; };
+			root.MTBConfigChanged += delegate(string[] ids) { changed = ids; rootEvent.Set(); };
 			configuration.ConfigChangedEvent += delegate { configurationEvent.Set(); };
 
+			// A fresh read of the same scales compares equal by value.
 			configuration.ConfigChanged();
 			Assert.True(configurationEvent.WaitOne(5000));
-			Thread.Sleep(200);
-			Assert.False(rootEvent);
+			Assert.False(rootEvent.WaitOne(200));
 			Assert.Same(root, m_Center.GetRoot(id));
+
+			TestConfiguration.WriteDevices(TestConfiguration.DummyDevice(Object + Changer(1) + Focus("2")));
+			configuration.ConfigChanged();
+			Assert.True(rootEvent.WaitOne(5000));
+			Assert.Equal(new[] { "MTBFocus" }, changed);
 			m_Center.Logout(id);
 		}
 
