@@ -188,11 +188,12 @@ namespace ZENLELIO.MTB.ClientLayer
                 Trace.WriteLine("ShutDownMTB", "MTBConnectionCenter");
                 Trace.Unindent();
             }
-            // Nothing happens when no instance has been constructed yet.
+            // Nothing happens when no instance has been constructed yet. The clients are dropped
+            // first, so a mic-control client still registered does not keep the model alive.
             if (m_ConnectionCenterSingleton != null)
             {
-                m_ConnectionCenterSingleton.DisposeMTB();
                 m_ConnectionCenterSingleton.m_MTBClientMgr.Dispose();
+                m_ConnectionCenterSingleton.DisposeMTB();
             }
         }
         #endregion
@@ -366,7 +367,8 @@ namespace ZENLELIO.MTB.ClientLayer
 					
 					// after removing all invalid components, the device
 					// has to be removed, too, if no component is left
-					if (devCtrl.GetComponentCount() == 0)
+					// (unless the device itself is already listed)
+					if (devCtrl.GetComponentCount() == 0 && !removeDevices.Contains(iDevice))
 						// add this device to the list of devices to remove
 						removeDevices.Add(iDevice);
 
@@ -446,7 +448,10 @@ namespace ZENLELIO.MTB.ClientLayer
 
 						// A handler that throws is unsubscribed, and its client is then logged out
 						// below because its ID is missing from the answers.
-						bj -= aHandler;
+						// The event accessors are Synchronized on this instance, so the removal
+						// takes the same lock.
+						lock (this)
+							bj -= aHandler;
 					}
 				}
 
@@ -544,18 +549,25 @@ namespace ZENLELIO.MTB.ClientLayer
 				Trace.WriteLine("Client with ID " + ID + " starts to lock out.");
 			}
 			// A start begun by Init is collected first: the method polls every 10 ms until the
-			// start completes, and a false result clears the root.
+			// start completes, and a false result clears the root. Monitor.Wait gives up the
+			// instance lock meanwhile (lock makes sure it is held, as Mono's remoting calls the
+			// method without it), so the pending StartMTB can take it; another caller may
+			// collect the start in that time.
+			while (m_StartMTBAsync != null && !m_StartMTBAsyncResult.IsCompleted)
+				lock (this) System.Threading.Monitor.Wait(this, 10);
 			if ( m_StartMTBAsync != null)
 			{
-				while (!m_StartMTBAsyncResult.IsCompleted)
-					System.Threading.Thread.Sleep(10);
-
 				// EndInvoke also rethrows any exception raised by StartMTB, so Logout can fail
-				// here.
-				if (! m_StartMTBAsync.EndInvoke(m_StartMTBAsyncResult))
-					m_MTBRoot = null;
-			
-				m_StartMTBAsync = null;
+				// here; the start counts as collected all the same.
+				try
+				{
+					if (! m_StartMTBAsync.EndInvoke(m_StartMTBAsyncResult))
+						m_MTBRoot = null;
+				}
+				finally
+				{
+					m_StartMTBAsync = null;
+				}
 			}
 
 			lock (m_MTBClientMgr.SyncRoot)
@@ -652,11 +664,13 @@ namespace ZENLELIO.MTB.ClientLayer
 			bool bUpdated = true;
 			try
 			{
+				// Monitor.Wait gives up the instance lock while polling (lock makes sure it is
+				// held, as Mono's remoting calls the method without it), so the pending StartMTB
+				// can take it; another caller may collect the start in that time.
+				while (m_StartMTBAsync != null && !m_StartMTBAsyncResult.IsCompleted)
+					lock (this) System.Threading.Monitor.Wait(this, 10);
 				if (m_StartMTBAsync != null)
 				{
-					while (!m_StartMTBAsyncResult.IsCompleted)
-						System.Threading.Thread.Sleep(10);
-
 					// When the pending start returns false, the root is cleared, and because
 					// bUpdated is now false, no synchronous start is attempted; the caller
 					// receives null.
@@ -856,12 +870,13 @@ namespace ZENLELIO.MTB.ClientLayer
 				Trace.Indent();
 			}
 
-			// DisposeMTB runs before the events are closed, because it waits on m_StartMTBEvent.
+			// DisposeMTB runs before the events are closed, because it waits on m_StartMTBEvent,
+			// and after the clients are dropped, because a mic-control client keeps the model.
 			if(disposing)
 			{
 				// Dispose managed resources
-                DisposeMTB();
                 m_MTBClientMgr.Dispose();
+                DisposeMTB();
 				m_DisposeMTBEvent.Close();
 				m_StartMTBEvent.Close();
 				if (m_HeartbeatTimer != null)

@@ -103,7 +103,9 @@ namespace MTB.Tests
 		[Fact]
 		public void DeviceThatDoesNotAnswerIsPrunedAtStart()
 		{
-			TestConfiguration.WriteDevices(TestConfiguration.DummyDevice(Object) +
+			// A silent device without components, before the device that stays.
+			TestConfiguration.WriteDevices("<Device Name='MTBEmptyDevice' Class='MTBCtrlDevice' External='false' CanNode='' PortType='USB' PortNo='8' PortBaudAddr='' RTSCTS='false'>" +
+				"<SimulationMode>false</SimulationMode><Components/></Device>" + TestConfiguration.DummyDevice(Object) +
 				"<Device Name='MTBSilentDevice' Class='MTBCtrlDevice' External='false' CanNode='' PortType='USB' PortNo='7' PortBaudAddr='' RTSCTS='false'>" +
 				"<SimulationMode>false</SimulationMode><Components>" + Changer(1).Replace("MTBObjectiveChanger", "MTBSilentChanger") + "</Components></Device>");
 			m_Center = new MTBConnectionCenter();
@@ -115,7 +117,7 @@ namespace MTB.Tests
 
 			IMTBRoot root = m_Center.GetRoot(id);
 			Assert.True(mismatch.WaitOne(5000));
-			Assert.Equal(new[] { "MTBSilentDevice" }, removed);
+			Assert.Equal(new[] { "MTBEmptyDevice", "MTBSilentDevice" }, removed);
 			Assert.Equal(1, root.GetDeviceCount());
 			Assert.Equal("MTBDummyDevice", root.GetDevice(0).UniqueName);
 			Assert.False(root.ConfigurationHasChanged);

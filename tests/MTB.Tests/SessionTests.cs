@@ -35,11 +35,15 @@ namespace MTB.Tests
 			string id;
 			m_Center.Login("en-US", out id);
 			Assert.False(string.IsNullOrEmpty(id));
-			m_Center.Init(id);
-			// The start that Init begins waits for the hub's lock; a remote client's next call comes
-			// later than this in-process one, so give the start time to take the lock first.
-			Thread.Sleep(500);
-			IMTBRoot root = m_Center.GetRoot(id);
+			// GetRoot follows Init before the start that Init begins has taken the hub's lock.
+			IMTBRoot root = null;
+			Thread client = new Thread(delegate() { lock (m_Center) { m_Center.Init(id); root = m_Center.GetRoot(id); } });
+			client.IsBackground = true;
+			client.Start();
+			bool returned = client.Join(10000);
+			if (!returned)
+				client.Abort();
+			Assert.True(returned);
 			Assert.NotNull(root);
 
 			IMTBDevice device = root.GetDevice(0);
@@ -69,6 +73,34 @@ namespace MTB.Tests
 			Assert.True(configuration.IsInitialized);
 			m_Center.Logout(id);
 			Assert.False(configuration.IsInitialized);
+		}
+
+		[Fact]
+		public void ModelIsReleasedAtShutDownAndDisposeWhileItsClientIsLoggedIn()
+		{
+			string id;
+			TestConfiguration.Start(m_Center, out id);
+			MTBConfiguration configuration = (MTBConfiguration)m_Center.GetConfiguration(id);
+			MTBConnectionCenter.ShutDownMTB();
+			Assert.False(configuration.IsInitialized);
+
+			MTBConnectionCenter center = new MTBConnectionCenter();
+			TestConfiguration.Start(center, out id);
+			configuration = (MTBConfiguration)center.GetConfiguration(id);
+			center.Dispose();
+			Assert.False(configuration.IsInitialized);
+		}
+
+		[Fact]
+		public void FailedStartIsCollectedOnceAndTheClientCanLogOut()
+		{
+			TestConfiguration.WriteDevices("<Device Name='Broken'/>");
+			string id;
+			m_Center.Login("en-US", out id);
+			m_Center.Init(id);
+			Assert.Throws<MTBException>(() => m_Center.Logout(id));
+			m_Center.Logout(id);
+			Assert.Null(m_Center.GetConfiguration(id));
 		}
 
 		[Fact]

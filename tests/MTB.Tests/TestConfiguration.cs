@@ -1,5 +1,4 @@
 using System.IO;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 using ZENLELIO.MTB.Api;
@@ -50,9 +49,6 @@ namespace MTB.Tests
 		{
 			center.Login("en-US", out id);
 			center.Init(id);
-			// The start that Init begins waits for the hub's lock; a remote client's next call comes
-			// later than an in-process one, so give the start time to take the lock first.
-			Thread.Sleep(500);
 			return center.GetRoot(id);
 		}
 
