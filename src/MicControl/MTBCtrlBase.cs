@@ -106,11 +106,16 @@ namespace ZENLELIO.MTB.MicControl
 		/// <returns>false, when already registered (no change will be done)</returns>
 		public virtual bool RegisterClientMonitoring(string clientID)
 		{
-			// ArrayList.Contains compares with Equals, so client IDs match by string value.
-			if (m_MonitoringClientIDs.Contains(clientID))
-				return false;
-			
-			m_MonitoringClientIDs.Add(clientID);
+			// ArrayList.Contains compares with Equals, so client IDs match by string value. The
+			// check and the change are made under the list's lock, as clients call on their own
+			// threads.
+			lock (m_MonitoringClientIDs.SyncRoot)
+			{
+				if (m_MonitoringClientIDs.Contains(clientID))
+					return false;
+
+				m_MonitoringClientIDs.Add(clientID);
+			}
 
 			return true;
 		}
@@ -123,10 +128,13 @@ namespace ZENLELIO.MTB.MicControl
 		/// <returns>false, when already unregistered (no change will be done)</returns>
 		public virtual bool UnregisterClientMonitoring(string clientID)
 		{
-			if (!m_MonitoringClientIDs.Contains(clientID))
-				return false;
-			
-			m_MonitoringClientIDs.Remove(clientID);
+			lock (m_MonitoringClientIDs.SyncRoot)
+			{
+				if (!m_MonitoringClientIDs.Contains(clientID))
+					return false;
+
+				m_MonitoringClientIDs.Remove(clientID);
+			}
 
 			return true;
 		}

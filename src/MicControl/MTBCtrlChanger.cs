@@ -145,8 +145,10 @@ namespace ZENLELIO.MTB.MicControl
 					try
 					{
 						AsyncHelper.FireAndForget(m_UniqueName, fire, new object[] { targetPosition });
-						// Expliziter Aufruf in Kombination mit System.MarshalByRefObject (an- und abmelden)
-						RemotingServices.GetObjRefForProxy((MarshalByRefObject)fire.Target);
+						// Expliziter Aufruf in Kombination mit System.MarshalByRefObject (an- und abmelden);
+						// a local subscriber has no proxy.
+						if (RemotingServices.IsTransparentProxy(fire.Target))
+							RemotingServices.GetObjRefForProxy((MarshalByRefObject)fire.Target);
 					}
 					catch(Exception ex)
 					{
@@ -386,7 +388,9 @@ namespace ZENLELIO.MTB.MicControl
 			}
 
 			//Alt­element freigeben!
-			m_Elements[elem.Position].Dispose();
+			// An empty slot has no old element.
+			if (m_Elements[elem.Position] != null)
+				m_Elements[elem.Position].Dispose();
 			//Das neue auf die Stateliste
 			m_Elements[elem.Position] = elem;
 
@@ -516,11 +520,11 @@ namespace ZENLELIO.MTB.MicControl
 					{
 						//prüfen, ob sich innerhalb der Einzelelemente die Config geändert hat
 						bool changed = false;
-						// This throws if any slot was left null by the XML, because every element
-						// is dereferenced.
+						// A slot that the XML leaves empty counts as changed when the existing
+						// instance holds an element there.
 						for (int i=0; i < m_Elements.Length; i++)
 						{
-							if (m_Elements[i].ConfigurationHasChanged)
+							if (m_Elements[i] == null ? inst.m_Elements[i] != null : m_Elements[i].ConfigurationHasChanged)
 							{
 								//ein Element hat sich bei der Config geändert
 								changed = true;
@@ -539,7 +543,8 @@ namespace ZENLELIO.MTB.MicControl
 							//alle alten Elemente löschen
 							foreach (MTBCtrlChangerElement element in inst.m_Elements)
 							{
-								element.Dispose();
+								if (element != null)
+									element.Dispose();
 							}
 							//alle neuen Elemente einfügen
 							m_Elements.CopyTo(inst.m_Elements, 0);
@@ -748,12 +753,14 @@ namespace ZENLELIO.MTB.MicControl
 					Trace.WriteLine("Dispose", "MTBCtrlChanger");
 					Trace.Indent();
 				}
-				// Disposing when no configuration was loaded, or with a null slot, throws; the
-				// finally block still runs the base disposal and the trace unindent.
-				foreach (MTBCtrlChangerElement elem in m_Elements)
-				{
-					elem.Dispose();
-				}
+				// Without a loaded configuration there are no elements, and empty slots are
+				// skipped; the finally block still runs the base disposal and the trace unindent.
+				if (m_Elements != null)
+					foreach (MTBCtrlChangerElement elem in m_Elements)
+					{
+						if (elem != null)
+							elem.Dispose();
+					}
 			}
 			finally
 			{

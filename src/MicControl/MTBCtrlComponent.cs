@@ -596,10 +596,9 @@ namespace ZENLELIO.MTB.MicControl
 			if (!(base.InitFromHardware()))
 				return false;
 
-			// A component without motorization reports failure even when the base hardware init
-			// succeeds.
+			// A component without motorization has nothing more to read from the hardware.
 			if (m_Motorization == MTBMotorization.None)
-				return false;
+				return true;
 			
 			return true;
 		}

@@ -301,12 +301,9 @@ namespace ZENLELIO.MTB.MicControl
 					m_ConfigurationHasChanged = true;
 			}
 			// The busy array is sized once per component, in the sorted-list order, so
-			// UpdateComponentIsBusy can use IndexOfKey as the array index. When the configuration
-			// has changed, the array is not created here.
-			if (!m_ConfigurationHasChanged)
-			{
-				m_ComponentIsBusy = new BusyState[m_Components.Count];
-			}
+			// UpdateComponentIsBusy can use IndexOfKey as the array index; also when the
+			// configuration has changed.
+			m_ComponentIsBusy = new BusyState[m_Components.Count];
             if (MTBConnectionCenter.MTBTraceSwitch.TraceVerbose)
                 Trace.Unindent();
 		}
@@ -937,7 +934,8 @@ namespace ZENLELIO.MTB.MicControl
 
 		public override bool Unlock(string clientID)
 		{
-			bool ret = true;
+			// True if any component released a lock of this client.
+			bool ret = false;
 			//Unlock components
 			for(int ix= 0; ix < m_Components.Count; ix++)
 				ret |= ((MTBCtrlComponent)m_Components.GetByIndex(ix)).Unlock (clientID);

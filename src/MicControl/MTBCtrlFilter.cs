@@ -126,12 +126,12 @@ namespace ZENLELIO.MTB.MicControl
 				throw new MTBException(MTBResource.Instance.GetResString("errConfigFile"), MTBExceptionCode.ConfigFileInitFailed, e, new object[]{"BeamSplitter \"" + Name + "\""});
 			}
 
-			// Only the splitting ratio takes part in this comparison; differing successor IDs
-			// alone do not set the flag.
+			// The splitting ratio and both successor IDs take part in this comparison.
 			if (toCompare != null && !m_ConfigurationHasChanged)
 			{
 				MTBCtrlBeamSplitter toCompare1 = (MTBCtrlBeamSplitter)toCompare; //little speed enhancement
-				if (m_SplittingRatioSuccessor1 != toCompare1.m_SplittingRatioSuccessor1) m_ConfigurationHasChanged = true;
+				if (m_SplittingRatioSuccessor1 != toCompare1.m_SplittingRatioSuccessor1
+					|| m_Successor1ID != toCompare1.m_Successor1ID || m_Successor2ID != toCompare1.m_Successor2ID) m_ConfigurationHasChanged = true;
 			}
 			if (Tracer.MTBTraceSwitch.TraceVerbose) { Trace.Unindent(); }
 		}
@@ -200,8 +200,11 @@ namespace ZENLELIO.MTB.MicControl
 				throw new MTBException(MTBResource.Instance.GetResString("errConfigFile"), MTBExceptionCode.ConfigFileInitFailed, e, new object[]{"ColorBeamSplitter \"" + Name + "\""});
 			}
 
-			// No comparison step follows, so this class only carries whatever
-			// m_ConfigurationHasChanged value the base call produced.
+			if (toCompare != null && !m_ConfigurationHasChanged)
+			{
+				MTBCtrlColorBeamSplitter toCompare1 = (MTBCtrlColorBeamSplitter)toCompare; //little speed enhancement
+				if (m_Successor1ID != toCompare1.m_Successor1ID || m_Successor2ID != toCompare1.m_Successor2ID) m_ConfigurationHasChanged = true;
+			}
 			if (Tracer.MTBTraceSwitch.TraceVerbose) { Trace.Unindent(); }
 		}
 
@@ -558,8 +561,7 @@ namespace ZENLELIO.MTB.MicControl
 	public class MTBCtrlEmissionFilter : MTBCtrlChangerElement, IMTBEmissionFilter
 	{
 		/// <summary>
-		/// Null until at least one Area node has been loaded; the getters below treat null as zero
-		/// areas.
+		/// Null while no Area node has been loaded; the getters below treat null as zero areas.
 		/// </summary>
 		protected MTBEmissionWavelengthArea [] m_WavelengthAreas;
 		
@@ -579,10 +581,9 @@ namespace ZENLELIO.MTB.MicControl
 				// which is the order the array keeps.
 				XmlNodeList wavelengthAreaNodes = node.SelectNodes("Area");
 
-				// With no Area nodes the method returns here, so the array stays null and the
-				// comparison below is not reached.
-				if (wavelengthAreaNodes.Count == 0) return;
-				m_WavelengthAreas = new MTBEmissionWavelengthArea [wavelengthAreaNodes.Count];
+				// With no Area nodes the array stays null, which the comparison below takes as
+				// zero areas.
+				if (wavelengthAreaNodes.Count > 0) m_WavelengthAreas = new MTBEmissionWavelengthArea [wavelengthAreaNodes.Count];
 				int i = 0;
 				string value;
 				foreach (XmlNode wavelengthAreaNode in wavelengthAreaNodes)
@@ -607,9 +608,10 @@ namespace ZENLELIO.MTB.MicControl
 			if (toCompare != null && !m_ConfigurationHasChanged)
 			{
 				MTBCtrlEmissionFilter toCompare1 = (MTBCtrlEmissionFilter)toCompare; //little speed enhancement
-				// A previous element with no areas, or a different count (for example 2 against
-				// 3), is a change without comparing the individual ranges.
-				if (toCompare1.m_WavelengthAreas == null || m_WavelengthAreas.Length != toCompare1.m_WavelengthAreas.Length) m_ConfigurationHasChanged = true;
+				// Areas on one side only, or a different count (for example 2 against 3), is a
+				// change without comparing the individual ranges.
+				if (m_WavelengthAreas == null || toCompare1.m_WavelengthAreas == null) m_ConfigurationHasChanged = m_WavelengthAreas != toCompare1.m_WavelengthAreas;
+				else if (m_WavelengthAreas.Length != toCompare1.m_WavelengthAreas.Length) m_ConfigurationHasChanged = true;
 				else
 				{
 					// Walks both arrays in step and stops at the first pair that compares unequal.
@@ -809,10 +811,9 @@ namespace ZENLELIO.MTB.MicControl
 			{
 				XmlNodeList wavelengthNodes = node.SelectNodes("Area");
 
-				// With no Area nodes the method returns early, so the array stays null and no
-				// comparison runs.
-				if (wavelengthNodes.Count == 0) return;
-				m_Wavelengths = new MTBDichroicBeamSplitterWavelength [wavelengthNodes.Count];
+				// With no Area nodes the array stays null, which the comparison below takes as
+				// no wavelengths.
+				if (wavelengthNodes.Count > 0) m_Wavelengths = new MTBDichroicBeamSplitterWavelength [wavelengthNodes.Count];
 				int i = 0;
 				string value;
 				foreach (XmlNode wavelengthNode in wavelengthNodes)
@@ -834,9 +835,9 @@ namespace ZENLELIO.MTB.MicControl
 			if (toCompare != null && !m_ConfigurationHasChanged)
 			{
 				MTBCtrlDichroicBeamSplitter toCompare1 = (MTBCtrlDichroicBeamSplitter)toCompare; //little speed enhancement
-				// A previous element with no wavelengths, or a different count, counts as a
-				// change.
-				if (toCompare1.m_Wavelengths == null || m_Wavelengths.Length != toCompare1.m_Wavelengths.Length) m_ConfigurationHasChanged = true;
+				// Wavelengths on one side only, or a different count, counts as a change.
+				if (m_Wavelengths == null || toCompare1.m_Wavelengths == null) m_ConfigurationHasChanged = m_Wavelengths != toCompare1.m_Wavelengths;
+				else if (m_Wavelengths.Length != toCompare1.m_Wavelengths.Length) m_ConfigurationHasChanged = true;
 				else
 				{
 					for (int i = 0; i < m_Wavelengths.Length; i++)

@@ -90,9 +90,9 @@ namespace ZENLELIO.MTB.MicControl
 
 		public virtual bool StopCmd(bool synchronous)
 		{
-			// The synchronous flag is ignored here; this goes through Stop, which throws if the
-			// component is locked.
-			return Stop();
+			// The synchronous flag is ignored here; this stops without the lock check of Stop, as
+			// Dispose stops a component whatever client holds it.
+			return StopCmd();
 		}
 
 		#endregion

@@ -428,11 +428,11 @@ namespace ZENLELIO.MTB.MicControl
 
 		public override bool Unlock(string clientID)
 		{
-			bool result = true;
+			bool result = false;
 			for (int i = 0; i < m_Devices.Count; i++)
 			{
-				// |= starting from true makes this always return true, whatever each device
-				// reports.
+				// Every device is unlocked; the result is true if any device released a lock of
+				// this client.
 				result |= ((MTBCtrlDevice)m_Devices[i]).Unlock(clientID);
 			}
 			return result;

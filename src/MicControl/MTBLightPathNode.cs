@@ -41,7 +41,10 @@ namespace ZENLELIO.MTB.MicControl
 		}
 		public void AddSuccessor(NodeInfo nodeInfo)
 		{
+			// A successor joins the path in the light; SuccessorIsInLight lines up with the
+			// successors.
 			m_Successors.Add(nodeInfo);
+			m_SuccessorIsInLight.Add(true);
 		}
 
 		/// <summary>
@@ -56,12 +59,19 @@ namespace ZENLELIO.MTB.MicControl
 			if (m_Predecessor.LightPathNode != null)
 			{
 				predecessorSuccessors = m_Predecessor.LightPathNode.m_Successors;
+				// The in-light entry at the same index goes with the successor.
+				int index = predecessorSuccessors.IndexOf(m_NodeInfo);
+				if (index >= 0)
+					m_Predecessor.LightPathNode.m_SuccessorIsInLight.RemoveAt(index);
 				predecessorSuccessors.Remove(m_NodeInfo);
 			}
 			for (int i = 0; i < m_Successors.Count; i++)
 			{
 				if (predecessorSuccessors != null)
+				{
 					predecessorSuccessors.Add((NodeInfo)m_Successors[i]);
+					m_Predecessor.LightPathNode.m_SuccessorIsInLight.Add(m_SuccessorIsInLight[i]);
+				}
 				if (((NodeInfo)m_Successors[i]).LightPathNode != null)
 					((NodeInfo)m_Successors[i]).LightPathNode.m_Predecessor = m_Predecessor;
 			}

@@ -248,12 +248,11 @@ namespace ZENLELIO.MTB.MicControl
                 BuildName();
 
                 XmlNodeList children = node.SelectNodes("Area");
-                // With no Area elements the method returns here and leaves m_WavelengthAreas as it
-                // was, which is null on a new object.
-                if (children.Count == 0)
-                    return;
+                // With no Area elements m_WavelengthAreas stays as it was, which is null on a new
+                // object, and the comparison below takes it as no areas.
                 short exlo, exhi, bs, emlo, emhi;
-                m_WavelengthAreas = new MTBReflectorWavelengthArea[children.Count];
+                if (children.Count > 0)
+                    m_WavelengthAreas = new MTBReflectorWavelengthArea[children.Count];
                 int i = 0;
                 MTBReflectorWavelengthArea wa;
                 string sVal;
@@ -295,10 +294,12 @@ namespace ZENLELIO.MTB.MicControl
                 if (toCompare != null && !m_ConfigurationHasChanged)
                 {
                     MTBCtrlReflector reflectorCtrl = (MTBCtrlReflector)toCompare;
-                    // For example, 2 areas against 3 marks a change at once. With equal counts,
-                    // areas are compared pairwise by value, and the first mismatch sets the flag
-                    // and ends the loop.
-                    if (m_WavelengthAreas.Length != reflectorCtrl.m_WavelengthAreas.Length)
+                    // Areas on one side only, or for example 2 areas against 3, marks a change at
+                    // once. With equal counts, areas are compared pairwise by value, and the first
+                    // mismatch sets the flag and ends the loop.
+                    if (m_WavelengthAreas == null || reflectorCtrl.m_WavelengthAreas == null)
+                        m_ConfigurationHasChanged = m_WavelengthAreas != reflectorCtrl.m_WavelengthAreas;
+                    else if (m_WavelengthAreas.Length != reflectorCtrl.m_WavelengthAreas.Length)
                         m_ConfigurationHasChanged = true;
                     else
                     {

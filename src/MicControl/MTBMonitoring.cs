@@ -149,7 +149,14 @@ namespace ZENLELIO.MTB.MicControl
 								MonitorInfo monInfo = (MonitorInfo)entry.Value;
 								if (monInfo.Active)
 								{
-									monInfo.Monitor();
+									// A monitor that throws does not end the polling of the others.
+									try
+									{
+										monInfo.Monitor();
+									}
+									catch (Exception)
+									{
+									}
 									// Command sleep applies only after an active monitor, so
 									// inactive entries cost no time; the interval sleep follows
 									// every pass even when the list is empty.

@@ -134,6 +134,9 @@ namespace MTB.Tests
 			Assert.Equal((int)MTBExceptionCode.kWrongLockingID, Code(() => servo.Move(m_ID, 1, "x/s")));
 			Assert.Equal((int)MTBExceptionCode.kWrongLockingID, Code(() => servo.Stop(m_ID)));
 			Assert.False(servo.Stop(m_Other));
+			// Disposing the servo that a client holds stops it without the lock check.
+			((IDisposable)servo).Dispose();
+			Assert.False(servo.IsLocked);
 
 			// A manual zoom servo does not move.
 			Assert.False(((IMTBServo)m_Root.GetComponent("MTBObservationZoom")).Move(1, "x/s"));

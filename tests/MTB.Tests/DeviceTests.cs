@@ -199,6 +199,11 @@ namespace MTB.Tests
 			string monitorID = device.StartMonitoring("caller", monitor);
 			Assert.True(called.WaitOne(2000));
 			Assert.Equal("Monitoring_7_300", threadName);
+			// A monitor that throws does not end the polling of the others.
+			device.StartMonitoring("caller", (MTBMonitoringDelegate)delegate { throw new InvalidOperationException(); });
+			Thread.Sleep(500);
+			called.Reset();
+			Assert.True(called.WaitOne(2000));
 			device.ChangeMonitoring(monitorID, MTBMonitoringPriorities.HighPriority);
 			Thread.Sleep(500);
 			called.Reset();

@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using System.Xml;
 using Xunit;
 using ZENLELIO.MTB.Api;
 using ZENLELIO.MTB.ClientLayer;
@@ -53,6 +54,8 @@ namespace MTB.Tests
 			Element(0, "FSet09", "Reflector", "<ShortName1>09</ShortName1><LongName>BP 450-490</LongName><Features>1</Features>" +
 				"<Area><ExcitationLow>450</ExcitationLow><ExcitationHigh>490</ExcitationHigh><Beamsplitter>510</Beamsplitter><EmissionLow>515</EmissionLow><EmissionHigh></EmissionHigh></Area>") +
 			Element(1, "EmptyReflector", "Reflector", ""));
+
+		private static readonly string Sparse = Changer("MTBSparseChanger", 2, Element(0, "Only", "Filter", "<Transmission>1</Transmission>"));
 
 		private static readonly string Objectives = Changer("MTBObjectiveChanger", 2,
 			TestConfiguration.Objective(0, 10) +
@@ -173,10 +176,40 @@ namespace MTB.Tests
 			Assert.Equal(0.5, ((IMTBFilter)filters.GetElement(0)).Transmission);
 		}
 
+		[Theory]
+		[InlineData("Emission", "")]
+		[InlineData("Dichroic", "")]
+		[InlineData("FSet09", "<ShortName1>09</ShortName1><LongName>BP 450-490</LongName><Features>1</Features>")]
+		[InlineData("EmptyReflector", "<Area><ExcitationLow>1</ExcitationLow><ExcitationHigh>2</ExcitationHigh><Beamsplitter>3</Beamsplitter><EmissionLow>4</EmissionLow><EmissionHigh>5</EmissionHigh></Area>")]
+		[InlineData("Only", "<Transmission>0.5</Transmission>")]
+		public void ElementThatLosesOrGainsItsValuesInAReconfigurationIsChanged(string name, string values)
+		{
+			string changers = Filters + Reflectors + Sparse;
+			IMTBRoot root = Start(changers);
+			ManualResetEvent changed = new ManualResetEvent(false);
+			foreach (string changer in new[] { "MTBFilterChanger", "MTBReflectorTurret", "MTBSparseChanger" })
+				((IMTBChanger)root.GetComponent(changer)).MTBElementConfigurationChangedEvent += delegate { changed.Set(); };
+
+			int start = changers.IndexOf('>', changers.IndexOf("<Element Name='" + name + "'")) + 1;
+			TestConfiguration.WriteDevices(TestConfiguration.DummyDevice(changers.Substring(0, start) + values + changers.Substring(changers.IndexOf("</Element>", start))));
+			m_Center.GetConfiguration(m_ID).ConfigChanged();
+			Assert.True(changed.WaitOne(5000));
+		}
+
+		[Fact]
+		public void ElementIsInstalledIntoAnEmptySlot()
+		{
+			MTBCtrlChanger sparse = (MTBCtrlChanger)Start(Sparse).GetComponent("MTBSparseChanger");
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml(Element(1, "Second", "Filter", "<Transmission>0.3</Transmission>"));
+			sparse.OnElementChanged(sparse.CreateElementFromXML(1, doc.DocumentElement), false);
+			Assert.Equal(0.3, ((IMTBFilter)sparse.GetElement(1)).Transmission);
+		}
+
 		[Fact]
 		public void UnchangedElementsInAReconfigurationRaiseNoElementEvents()
 		{
-			IMTBChanger filters = (IMTBChanger)Start(Filters + Reflectors).GetComponent("MTBFilterChanger");
+			IMTBChanger filters = (IMTBChanger)Start(Filters + Reflectors + Sparse).GetComponent("MTBFilterChanger");
 			IMTBChangerElement before = filters.GetElement(0);
 			ManualResetEvent changed = new ManualResetEvent(false);
 			filters.MTBElementConfigurationChangedEvent += delegate { changed.Set(); };

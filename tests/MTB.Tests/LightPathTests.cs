@@ -59,6 +59,7 @@ namespace MTB.Tests
 			Assert.Equal(60.0, digiport.FocalLength);
 			Assert.Equal(1.25, digiport.TotalMagnification);
 			Assert.Equal(string.Empty, digiport.CameraID);
+			Assert.Equal(new[] { true, true, true }, m_Root.GetComponent("MTBTubeLens").ObservationPathNode.SuccessorIsInLight);
 		}
 
 		[Fact]
@@ -90,6 +91,9 @@ namespace MTB.Tests
 			Assert.Equal(new[] { 10.0, 23.0, 0.0, 0.5 }, new[] { total, field, depth, cameraTotal });
 			Assert.Equal(new[] { 10.0, 0.5 }, new[] { eyepiece.TotalMagnification, camera.TotalMagnification });
 			Assert.Same(m_Root.GetComponent("MTBObject"), eyepiece.ObservationPathNode.Predecessor);
+			IMTBLightPathNode objectNode = m_Root.GetComponent("MTBObject").ObservationPathNode;
+			Assert.Equal(3, objectNode.Successors.Length);
+			Assert.Equal(new[] { true, true, true }, objectNode.SuccessorIsInLight);
 		}
 
 		[Fact]

@@ -69,6 +69,17 @@ namespace MTB.Tests
 			Assert.Equal(2, changedTo);
 			Assert.Equal(2, settledAt);
 
+			// A local subscriber stays subscribed to the target position.
+			int targets = 0;
+			changer.MTBTargetPositionChangedEvent += delegate { Interlocked.Increment(ref targets); };
+			changer.OnTargetPositionChanged(1);
+			changer.OnTargetPositionChanged(2);
+			for (int i = 0; i < 100 && targets < 2; i++)
+				Thread.Sleep(20);
+			Assert.Equal(2, targets);
+			// The specimen has no motorization and nothing to read from the hardware.
+			Assert.True(root.GetComponent("MTBObject").InitFromHardware());
+
 			MTBConfiguration configuration = (MTBConfiguration)m_Center.GetConfiguration(id);
 			Assert.True(configuration.IsInitialized);
 			m_Center.Logout(id);
