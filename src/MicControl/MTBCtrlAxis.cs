@@ -314,16 +314,17 @@ namespace ZENLELIO.MTB.MicControl
 		/// <param name="limit"></param>
 		public void OnSWLimitChanged(bool upper, int limit)
 		{
-			// hack for inverted direction simulation
-			if (m_InvertDirectionSimulated<0)
-				upper = !upper;
-
-			// The comparison is with the cached limit for the side after inversion. The event
-			// payload maps the AD limit to every position unit.
+			// The comparison is with the cached limit for the side as given, before the
+			// simulated-direction inversion below. The event payload maps the AD limit to every
+			// position unit.
 			if (upper && limit==m_UpperSWLimit)
 				return;
 			else if (!upper && limit==m_LowerSWLimit)
 				return;
+
+			// hack for inverted direction simulation
+			if (m_InvertDirectionSimulated<0)
+				upper = !upper;
 
 			// The scaled table holds one entry per position unit, keyed by unit.
 			Hashtable ht = GetScaledPositions(limit);

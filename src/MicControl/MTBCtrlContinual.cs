@@ -563,9 +563,9 @@ namespace ZENLELIO.MTB.MicControl
 		public double TypicalDeviation(string unit)
 		{
 			// This adds half a step to the typical deviation. Example: with TypADDeviation 3,
-			// ScaleFac 0.5 and step width 1, the result is |1.5 + 0.25| = 1.75. Abs keeps the
-			// result positive for inverted (negative) scale factors.
-			return Math.Abs( this.m_TypADDeviation * m_PositionScales[unit].ScaleFac + StepWidth(unit)/2);
+			// ScaleFac 0.5 and step width 1, the result is |1.5| + 0.25 = 1.75. Abs keeps the
+			// deviation positive for inverted (negative) scale factors.
+			return Math.Abs( this.m_TypADDeviation * m_PositionScales[unit].ScaleFac) + StepWidth(unit)/2;
 		}
 
 		/// <summary>
@@ -575,7 +575,7 @@ namespace ZENLELIO.MTB.MicControl
 		/// <returns>maximale Hysterese in auszusagender Einheit</returns>
 		public double MaxDeviation(string unit)
 		{
-			return Math.Abs( this.m_MaxADDeviation * m_PositionScales[unit].ScaleFac + StepWidth(unit)/2);
+			return Math.Abs( this.m_MaxADDeviation * m_PositionScales[unit].ScaleFac) + StepWidth(unit)/2;
 		}
 		/// <summary>
 		/// liefert die Schrittweite in 'unit' zurueck.

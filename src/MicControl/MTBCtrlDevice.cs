@@ -401,6 +401,7 @@ namespace ZENLELIO.MTB.MicControl
             // thread does not own throws.
             if (mutexAcquired)
                 m_SysMutex.ReleaseMutex();
+            m_SysMutex.Close();
             return !devError;
         }
 
@@ -415,7 +416,10 @@ namespace ZENLELIO.MTB.MicControl
 
             //wait on this mutex with a timeout
             if (!m_SysMutex.WaitOne(10000, false))
+            {
+                m_SysMutex.Close();
                 return;        //device could not be released
+            }
 
             MemoryMappedFileView view = null;
             try
@@ -444,6 +448,7 @@ namespace ZENLELIO.MTB.MicControl
                     view.Dispose();
             }
             m_SysMutex.ReleaseMutex();
+            m_SysMutex.Close();
         }
 
 		/// <summary>

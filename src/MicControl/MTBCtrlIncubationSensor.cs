@@ -59,12 +59,14 @@ namespace ZENLELIO.MTB.MicControl
                     return;     // no changes
 
                 // GetInvocationList returns a snapshot array, so removing a failing handler inside
-                // the loop does not disturb the enumeration.
-                if (m_SensorAvailableChangedHandlers != null)
+                // the loop does not disturb the enumeration. The field is read once, as other
+                // threads subscribe and unsubscribe meanwhile.
+                MTBIncubationSensorAvailableChangedHandler handlers = m_SensorAvailableChangedHandlers;
+                if (handlers != null)
                  {
                      
                     // fire/invoke the event (call all the event handlers attached to this class)
-                     foreach (System.Delegate d in m_SensorAvailableChangedHandlers.GetInvocationList())
+                     foreach (System.Delegate d in handlers.GetInvocationList())
                      {
                          MTBIncubationSensorAvailableChangedHandler eventSnk;
                          eventSnk = (MTBIncubationSensorAvailableChangedHandler)d;
@@ -79,7 +81,9 @@ namespace ZENLELIO.MTB.MicControl
                          catch (System.Exception e)
                          {
                              // snk doesn't want to listen anymore ( event handler throw an exception)
-                             m_SensorAvailableChangedHandlers -= eventSnk;
+                             // under the lock that the Synchronized accessors take
+                             lock (this)
+                                 m_SensorAvailableChangedHandlers -= eventSnk;
                              AsyncHelper.TraceEventException(e, m_SensorAvailableChangedHandlers);
                          }
                      }

@@ -104,10 +104,10 @@ namespace ZENLELIO.MTB.MicControl
               m_CanPort.ReleaseProcID(keyValPair.Value.Value);
             }
             m_ProcessIDs.Clear();
+            // Resets the expiry count to match the now empty pool, under the same lock as
+            // RequestID counts; a later RequestID fetches new IDs from the port.
+            m_NumOfExpiringIDs = 0;
           }
-          // Resets the expiry count to match the now empty pool; a later RequestID fetches new IDs
-          // from the port.
-          m_NumOfExpiringIDs = 0;
 
       }
 
@@ -260,18 +260,24 @@ namespace ZENLELIO.MTB.MicControl
                 ProcessID processID;
                 // An unknown ID is ignored; the tag is stored whether or not the ID is currently
                 // requested.
-                if (m_ProcessIDs.TryGetValue(ID, out processID))
+                lock (m_ProcessIDs)
                 {
-                    processID.Tag = tag;
+                    if (m_ProcessIDs.TryGetValue(ID, out processID))
+                    {
+                        processID.Tag = tag;
+                    }
                 }
             }
 
             public object GetTag(short ID)
             {
                 ProcessID processID;
-                if (m_ProcessIDs.TryGetValue(ID, out processID))
+                lock (m_ProcessIDs)
                 {
-                    return processID.Tag;
+                    if (m_ProcessIDs.TryGetValue(ID, out processID))
+                    {
+                        return processID.Tag;
+                    }
                 }
                 // Null both for an unknown ID and for an ID whose tag is null.
                 return null;

@@ -67,8 +67,17 @@ namespace ZENLELIO.MTB.MicControl
 		{
 			// compare
 			MTBCtrlRoot toCompare = new MTBCtrlRoot(Configuration);
-			toCompare.InitFromXML(node, this); // already my object for comparing
-			toCompare.Init();
+			try
+			{
+				toCompare.InitFromXML(node, this); // already my object for comparing
+				toCompare.Init();
+			}
+			catch
+			{
+				// A configuration that cannot be read releases the comparison root as well.
+				toCompare.Dispose();
+				throw;
+			}
 
 			// Only this flag is updated here; the live devices are not rebuilt from the new node.
 			if (toCompare.ConfigurationHasChanged)
