@@ -514,11 +514,11 @@ namespace ZENLELIO.MTB.ConfigControl
 					// Node =  <node type="something">-Text (?) </node>
 					if (nType == XmlNodeType.Element)
 					{
-						// A match needs both Type and AutoConfigID to be equal (case-sensitive).
-						// Any exception while scanning ends the scan silently, and the
-						// compatibility lookup below still runs.
-						if (r.Name.Equals("Node") && r.GetAttribute("Type").Equals(type) 
-							&& r.GetAttribute("AutoConfigID").Equals(autoConfigID))
+						// A match needs both Type and AutoConfigID to be equal (case-sensitive); a
+						// Node without them does not match. Any exception while scanning ends the
+						// scan silently, and the compatibility lookup below still runs.
+						if (r.Name.Equals("Node") && r.GetAttribute("Type") == type 
+							&& r.GetAttribute("AutoConfigID") == autoConfigID)
 						{
 							XmlDocument d = new XmlDocument();
 							XmlNode n = d.ReadNode(r);
@@ -617,9 +617,9 @@ namespace ZENLELIO.MTB.ConfigControl
 					// Node =  <node type="something">-Text (?) </node>
 					if (nType == XmlNodeType.Element)
 					{
-						// Lookup by the Name attribute. Includes are searched depth-first, and the
-						// first match wins.
-						if (r.Name.Equals("Node") && r.GetAttribute("Name").Equals(name))
+						// Lookup by the Name attribute; a Node without one does not match. Includes
+						// are searched depth-first, and the first match wins.
+						if (r.Name.Equals("Node") && r.GetAttribute("Name") == name)
 						{
 							XmlDocument d = new XmlDocument();
 							XmlNode n = d.ReadNode(r);
