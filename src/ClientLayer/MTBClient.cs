@@ -11,13 +11,13 @@ namespace ZENLELIO.MTB.ClientLayer
 		/// <summary>
 		/// Starts as an empty string and is replaced when the client is registered.
 		/// </summary>
-		private String m_nID;
+		private String m_sID;
 
 		private bool	m_bMicCtrl;
 		
 		public MTBClient()
 		{
-			m_nID = "";
+			m_sID = "";
 		}
 		
 		/// <summary>
@@ -25,8 +25,8 @@ namespace ZENLELIO.MTB.ClientLayer
 		/// </summary>
 		public String ID
 		{
-            get { return m_nID; }
-            set { m_nID = value; }
+            get { return m_sID; }
+            set { m_sID = value; }
 		}
 
 		/// <summary>

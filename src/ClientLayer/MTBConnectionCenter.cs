@@ -74,13 +74,13 @@ namespace ZENLELIO.MTB.ClientLayer
 
 			// Timer.Interval is in milliseconds. A missing or non-numeric setting makes
 			// double.Parse throw, so the constructor fails.
-			string sHeartbeatTimer = ConfigurationManager.AppSettings["ClientHeartbeatTime"];
-			double lHeartbeatTimer = double.Parse(sHeartbeatTimer);
-			if (lHeartbeatTimer > 0)
+			string sHeartbeatTime = ConfigurationManager.AppSettings["ClientHeartbeatTime"];
+			double heartbeatTime = double.Parse(sHeartbeatTime);
+			if (heartbeatTime > 0)
 			{
 				m_HeartbeatTimer = new System.Timers.Timer();
 				m_HeartbeatTimer.Enabled = true;
-				m_HeartbeatTimer.Interval = lHeartbeatTimer;
+				m_HeartbeatTimer.Interval = heartbeatTime;
 				m_HeartbeatTimer.Elapsed += new ElapsedEventHandler(OnHeartbeatTimerElapsed);
 			}
 
@@ -124,14 +124,12 @@ namespace ZENLELIO.MTB.ClientLayer
         {
             // invoke all event target in an extra thread
             // that's also important because Server.DCA nedds always && no Race Condition && a possible ShutDown!
-            if(this.bh != null)
+            if(m_MTBConnectionPossibleEvent != null)
             {
-                ZENLELIO.MTB.Api.MTBConnectionPossibleHandler current = null;
                 // Subscribers are started one by one, so a failure in one does not stop the others
                 // from being notified.
-                foreach(Delegate del in this.bh.GetInvocationList())
+                foreach(ZENLELIO.MTB.Api.MTBConnectionPossibleHandler current in m_MTBConnectionPossibleEvent.GetInvocationList())
                 {
-                    current = (ZENLELIO.MTB.Api.MTBConnectionPossibleHandler)del;
                     try
                     {
                         AsyncHelper.FireAndForget("MTBServer", current);
@@ -140,8 +138,8 @@ namespace ZENLELIO.MTB.ClientLayer
                     {
                         // A subscriber whose call could not be started is unsubscribed, so later
                         // notifications skip it.
-                        this.bh -= current;
-                        AsyncHelper.TraceEventException(exc, this.bh);
+                        m_MTBConnectionPossibleEvent -= current;
+                        AsyncHelper.TraceEventException(exc, m_MTBConnectionPossibleEvent);
                     }
                 }
             }
@@ -155,21 +153,19 @@ namespace ZENLELIO.MTB.ClientLayer
         {
             // invoke all event target in an extra thread
             // that's also important because Server.DCA nedds always && no Race Condition && a possible ShutDown!
-            if(this.bi != null)
+            if(m_MTBConfigMismatchEvent != null)
             {
-                ZENLELIO.MTB.Api.MTBConfigMismatchHandler currentBi = null;
-                foreach(Delegate delBi in this.bi.GetInvocationList())
+                foreach(ZENLELIO.MTB.Api.MTBConfigMismatchHandler current in m_MTBConfigMismatchEvent.GetInvocationList())
                 {
-                    currentBi = (ZENLELIO.MTB.Api.MTBConfigMismatchHandler)delBi;
                     try
                     {
                         // The names array is wrapped as the single argument of the handler call.
-                        AsyncHelper.FireAndForget("MTBServer", currentBi, new object[1] { componentNames });
+                        AsyncHelper.FireAndForget("MTBServer", current, new object[1] { componentNames });
                     }
                     catch(Exception exc)
                     {
-                        this.bi -= currentBi;
-                        AsyncHelper.TraceEventException(exc, this.bi);
+                        m_MTBConfigMismatchEvent -= current;
+                        AsyncHelper.TraceEventException(exc, m_MTBConfigMismatchEvent);
                     }
                 }
             }
@@ -182,7 +178,7 @@ namespace ZENLELIO.MTB.ClientLayer
         // (e.g. aborted or killed by XML port)
         public static void ShutDownMTB()
         {
-            if (ClientLayer.MTBConnectionCenter.MTBTraceSwitch.TraceVerbose)
+            if (MTBTraceSwitch.TraceVerbose)
             {
                 Trace.Indent();
                 Trace.WriteLine("ShutDownMTB", "MTBConnectionCenter");
@@ -389,7 +385,7 @@ namespace ZENLELIO.MTB.ClientLayer
 				
 				// forward the event so the clients get notified for not
 				// correct restorations and have to restart
-				OnMTBConfigMismatch(delComponentNames.ToArray(Type.GetType("System.String")));
+				OnMTBConfigMismatch(delComponentNames.ToArray(typeof(string)));
 			}
 		}
         #endregion
@@ -408,7 +404,7 @@ namespace ZENLELIO.MTB.ClientLayer
 
 			// With no heartbeat subscriber at all, no client can answer, so every registered
 			// client is logged out.
-			if (bj == null)
+			if (m_MTBClientHeartbeatEvent == null)
 			{	// No one has implemented the event => all logged in clients will be removed
 				if (MTBTraceSwitch.TraceVerbose)
 					Trace.WriteLine("### Heartbeat: Event not implemented, so all clients will be removed! ###");
@@ -426,13 +422,12 @@ namespace ZENLELIO.MTB.ClientLayer
 			{
 				ArrayList answerHeartbeat = new ArrayList();
 
-				string SinkID = string.Empty;
 				// The handler's out parameter is written back into oArgs[0], which then holds the
 				// ID of the answering client.
-				object [] oArgs = new object[] {SinkID};
+				object [] oArgs = new object[] {string.Empty};
 
 				// Loop through all event clients
-				foreach (Api.MTBClientHeartbeatHandler aHandler in bj.GetInvocationList())
+				foreach (Api.MTBClientHeartbeatHandler aHandler in m_MTBClientHeartbeatEvent.GetInvocationList())
 				{
 					try
 					{
@@ -451,7 +446,7 @@ namespace ZENLELIO.MTB.ClientLayer
 						// The event accessors are Synchronized on this instance, so the removal
 						// takes the same lock.
 						lock (this)
-							bj -= aHandler;
+							m_MTBClientHeartbeatEvent -= aHandler;
 					}
 				}
 
@@ -499,8 +494,8 @@ namespace ZENLELIO.MTB.ClientLayer
             get
             {
                 // Reads the file-version resource of the assembly that contains this class.
-                string MTBAssemblyName = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                FileVersionInfo fvi = FileVersionInfo.GetVersionInfo(MTBAssemblyName);
+                string MTBAssemblyPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
+                FileVersionInfo fvi = FileVersionInfo.GetVersionInfo(MTBAssemblyPath);
 
                 return fvi.FileVersion;
             }
@@ -790,10 +785,9 @@ namespace ZENLELIO.MTB.ClientLayer
 				// Lists the version of every DLL in the server's own directory, one per line.
 				string[] DLLs = System.IO.Directory.GetFileSystemEntries(MTBPath, "*.dll");
 
-				FileVersionInfo fvi;
 				foreach (string DLL in DLLs)
 				{
-					fvi = FileVersionInfo.GetVersionInfo(DLL);
+					FileVersionInfo fvi = FileVersionInfo.GetVersionInfo(DLL);
 					assemblies.Append(System.IO.Path.GetFileName(fvi.FileName) + ", Version=" + fvi.FileVersion + "\r\n");
 				}
 				// Each line ends in CRLF; these two characters are cut from the end of the last
@@ -823,40 +817,40 @@ namespace ZENLELIO.MTB.ClientLayer
 		#region delegates & events
 
         //declare an delegate variable
-		private ZENLELIO.MTB.Api.MTBConnectionPossibleHandler bh;
+		private ZENLELIO.MTB.Api.MTBConnectionPossibleHandler m_MTBConnectionPossibleEvent;
 		//declare events
 		public event ZENLELIO.MTB.Api.MTBConnectionPossibleHandler MTBConnectionPossibleEvent
 		{
 			// The Synchronized accessors lock the instance, the same monitor that StartMTB, Login
 			// and the other Synchronized members use.
 			[MethodImplAttribute(MethodImplOptions.Synchronized)]
-			add{ bh += value; }
+			add{ m_MTBConnectionPossibleEvent += value; }
 			[MethodImplAttribute(MethodImplOptions.Synchronized)]
-			remove{ bh -= value; }
+			remove{ m_MTBConnectionPossibleEvent -= value; }
 		}
 
 		//declare an delegate variable
-		private ZENLELIO.MTB.Api.MTBConfigMismatchHandler bi;
+		private ZENLELIO.MTB.Api.MTBConfigMismatchHandler m_MTBConfigMismatchEvent;
 		//declare events
 		public event ZENLELIO.MTB.Api.MTBConfigMismatchHandler MTBConfigMismatchEvent
 		{
 			[MethodImplAttribute(MethodImplOptions.Synchronized)]
-			add{ bi += value; }
+			add{ m_MTBConfigMismatchEvent += value; }
 			[MethodImplAttribute(MethodImplOptions.Synchronized)]
-			remove{ bi -= value; }
+			remove{ m_MTBConfigMismatchEvent -= value; }
 		}
 
 		//declare an delegate variable
-		private ZENLELIO.MTB.Api.MTBClientHeartbeatHandler bj;
+		private ZENLELIO.MTB.Api.MTBClientHeartbeatHandler m_MTBClientHeartbeatEvent;
 		//declare events
 		public event ZENLELIO.MTB.Api.MTBClientHeartbeatHandler MTBClientHeartbeat
 		{
-			// The heartbeat handlers stored in bj are called on each timer tick. A handler that
-			// throws is removed by OnMTBClientHeartbeat.
+			// The heartbeat handlers stored in m_MTBClientHeartbeatEvent are called on each timer
+			// tick. A handler that throws is removed by OnMTBClientHeartbeat.
 			[MethodImplAttribute(MethodImplOptions.Synchronized)]
-			add{ bj += value; }
+			add{ m_MTBClientHeartbeatEvent += value; }
 			[MethodImplAttribute(MethodImplOptions.Synchronized)]
-			remove{ bj -= value; }
+			remove{ m_MTBClientHeartbeatEvent -= value; }
 		}
 		#endregion
 		
