@@ -178,11 +178,9 @@ namespace ZENLELIO.MTB.ConfigControl
 				Trace.WriteLine("Start ReadXmlFile " + filename + ": " + DateTime.Now.ToLongTimeString(), "MTBConfiguration");
 			}
 			XmlReader reader = null;
-			XmlReaderSettings settings = null;
 			XmlDocument configFile = new XmlDocument();
 			try {
-				// A null settings object means the reader's default settings are used.
-				reader = XmlReader.Create(filename, settings);
+				reader = XmlReader.Create(filename);
 
 				configFile.Load(reader);
 				if (includeFiles)
@@ -233,9 +231,9 @@ namespace ZENLELIO.MTB.ConfigControl
 			int nCounter = 0;
 			// With an empty parentNode the whole file is copied from the first line, and there is
 			// no closing tag to stop at.
-			bool bSTrim = parentNode.Length > 0;
+			bool bSearchParent = parentNode.Length > 0;
 			string lastElem = "";
-			bool doofMode = false;
+			bool bInParent = false;
 			
 			//reading file
 			StreamReader r = new StreamReader(filename);
@@ -258,7 +256,7 @@ namespace ZENLELIO.MTB.ConfigControl
 						}
 					}
 					// search for given xml node
-					else if (bSTrim)
+					else if (bSearchParent)
 					{
 						// match for the desired xml node followed by the next node
 						if (s.StartsWith("<" + nodes[nCounter]))
@@ -277,8 +275,8 @@ namespace ZENLELIO.MTB.ConfigControl
 								if (s.EndsWith("/>"))
 									break;
 								lastElem = "</" + nodes[nCounter-1]; // store the closing tag as last element
-								bSTrim = false;
-								doofMode = true;
+								bSearchParent = false;
+								bInParent = true;
 							}
 						}
 					}
@@ -288,23 +286,23 @@ namespace ZENLELIO.MTB.ConfigControl
 						if (s.StartsWith("<MTBInclude"))	// include found!!!!
 						{
 							// read filename to include
-							int iCounter = s.IndexOf("\"", s.IndexOf("File") + 1) + 1;
-							int iCounter2 = s.IndexOf("\"", iCounter + 1);
-							string readFilename = s.Substring(iCounter, iCounter2 - iCounter);
+							int iValueStart = s.IndexOf("\"", s.IndexOf("File") + 1) + 1;
+							int iValueEnd = s.IndexOf("\"", iValueStart + 1);
+							string readFilename = s.Substring(iValueStart, iValueEnd - iValueStart);
 
 							// read parent node
-							iCounter = s.IndexOf("\"", s.IndexOf("Parent") + 1) + 1;
-							iCounter2 = s.IndexOf("\"", iCounter + 1);
-							string incParent = s.Substring(iCounter, iCounter2 - iCounter);
+							iValueStart = s.IndexOf("\"", s.IndexOf("Parent") + 1) + 1;
+							iValueEnd = s.IndexOf("\"", iValueStart + 1);
+							string incParent = s.Substring(iValueStart, iValueEnd - iValueStart);
 							bool bOptional = false;
 
 							// is this an include file?
 							if (s.IndexOf("Optional") != -1)
 							{
 								// true included
-								iCounter = s.IndexOf("\"", s.IndexOf("Optional")) + 1;
-								iCounter2 = s.IndexOf("\"", iCounter + 1);
-								string optional = s.Substring(iCounter, iCounter2 - iCounter);
+								iValueStart = s.IndexOf("\"", s.IndexOf("Optional")) + 1;
+								iValueEnd = s.IndexOf("\"", iValueStart + 1);
+								string optional = s.Substring(iValueStart, iValueEnd - iValueStart);
 								if (string.Compare(optional, "true", true) == 0)
 								{
 									bOptional = true;
@@ -337,7 +335,7 @@ namespace ZENLELIO.MTB.ConfigControl
 								}
 							}
 						}
-						else if (doofMode && s.StartsWith(lastElem))
+						else if (bInParent && s.StartsWith(lastElem))
 						{							
 							// The closing tag of the selected parent ends reading, so anything
 							// after it in the file is not returned.
@@ -510,9 +508,8 @@ namespace ZENLELIO.MTB.ConfigControl
 			{
 				while (r.Read())
 				{
-					XmlNodeType nType = r.NodeType;
 					// Node =  <node type="something">-Text (?) </node>
-					if (nType == XmlNodeType.Element)
+					if (r.NodeType == XmlNodeType.Element)
 					{
 						// A match needs both Type and AutoConfigID to be equal (case-sensitive); a
 						// Node without them does not match. Any exception while scanning ends the
@@ -613,9 +610,8 @@ namespace ZENLELIO.MTB.ConfigControl
 			{
 				while (r.Read())
 				{
-					XmlNodeType nType = r.NodeType;
 					// Node =  <node type="something">-Text (?) </node>
-					if (nType == XmlNodeType.Element)
+					if (r.NodeType == XmlNodeType.Element)
 					{
 						// Lookup by the Name attribute; a Node without one does not match. Includes
 						// are searched depth-first, and the first match wins.
@@ -1005,8 +1001,7 @@ namespace ZENLELIO.MTB.ConfigControl
 					// Only the first USBProductIDs element is read.
 					while (r.Read() && !bNodeFound)
 					{
-						XmlNodeType nType = r.NodeType;
-						if (nType == XmlNodeType.Element)
+						if (r.NodeType == XmlNodeType.Element)
 						{
 							if (r.Name.Equals("USBProductIDs"))
 							{
