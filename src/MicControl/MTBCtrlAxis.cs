@@ -216,13 +216,11 @@ namespace ZENLELIO.MTB.MicControl
 
 			if (MTBOnOffChangedEvent!=null)
 			{
-				MTBAxisOnOffChangedHandler del;
 				// Each subscriber is invoked separately through its own asynchronous dispatch. A
 				// subscriber whose dispatch throws is unsubscribed and traced, so one broken
 				// client does not stop the others.
-				foreach(Delegate d in MTBOnOffChangedEvent.GetInvocationList())
+				foreach(MTBAxisOnOffChangedHandler del in MTBOnOffChangedEvent.GetInvocationList())
 				{
-					del = (MTBAxisOnOffChangedHandler)d;
 					try
 					{
 						AsyncHelper.FireAndForget(this.m_UniqueName, del, new object[]{onOff});
@@ -252,10 +250,8 @@ namespace ZENLELIO.MTB.MicControl
 
 			if (MTBLoadWorkChangedEvent!=null)
 			{
-				MTBAxisLoadWorkChangedHandler del;
-				foreach(Delegate d in MTBLoadWorkChangedEvent.GetInvocationList())
+				foreach(MTBAxisLoadWorkChangedHandler del in MTBLoadWorkChangedEvent.GetInvocationList())
 				{
-					del = (MTBAxisLoadWorkChangedHandler)d;
 					try
 					{
 						AsyncHelper.FireAndForget(this.m_UniqueName, del, new object[]{type});
@@ -288,10 +284,8 @@ namespace ZENLELIO.MTB.MicControl
 
 			if (MTBSWLimitReachedEvent!=null)
 			{
-				MTBAxisSWLimitReachedHandler del;
-				foreach(Delegate d in MTBSWLimitReachedEvent.GetInvocationList())
+				foreach(MTBAxisSWLimitReachedHandler del in MTBSWLimitReachedEvent.GetInvocationList())
 				{
-					del = (MTBAxisSWLimitReachedHandler)d;
 					try
 					{
 						// The raw dispatch is used here without the unique name, unlike the other
@@ -330,10 +324,8 @@ namespace ZENLELIO.MTB.MicControl
 			Hashtable ht = GetScaledPositions(limit);
 			if (MTBSWLimitChangedEvent!=null)
 			{
-				MTBAxisSWLimitChangedHandler del;
-				foreach(Delegate d in MTBSWLimitChangedEvent.GetInvocationList())
+				foreach(MTBAxisSWLimitChangedHandler del in MTBSWLimitChangedEvent.GetInvocationList())
 				{
-					del = (MTBAxisSWLimitChangedHandler)d;
 					try
 					{
 						AsyncHelper.FireAndForgetRaw(del, new object[]{upper, ht});
@@ -367,10 +359,8 @@ namespace ZENLELIO.MTB.MicControl
 
 			if (MTBSWLimitEnabledEvent!=null)
 			{
-				MTBAxisSWLimitEnabledHandler del;
-				foreach(Delegate d in MTBSWLimitEnabledEvent.GetInvocationList())
+				foreach(MTBAxisSWLimitEnabledHandler del in MTBSWLimitEnabledEvent.GetInvocationList())
 				{
-					del = (MTBAxisSWLimitEnabledHandler)d;
 					try
 					{
 						AsyncHelper.FireAndForgetRaw(del, new object[]{upper, enable});
@@ -393,10 +383,8 @@ namespace ZENLELIO.MTB.MicControl
 			// This event has no change check, so every call notifies all subscribers.
 			if (MTBCalibrationChangedEvent!=null)
 			{
-				MTBAxisCalibrationChangedHandler del;
-				foreach(Delegate d in MTBCalibrationChangedEvent.GetInvocationList())
+				foreach(MTBAxisCalibrationChangedHandler del in MTBCalibrationChangedEvent.GetInvocationList())
 				{
-					del = (MTBAxisCalibrationChangedHandler)d;
 					try
 					{
 						AsyncHelper.FireAndForget(this.m_UniqueName, del, new object[]{mode});
@@ -424,10 +412,8 @@ namespace ZENLELIO.MTB.MicControl
 			Hashtable ht = GetScaledPositions(origin);
 			if (MTBMeasurementOriginChangedEvent!=null)
 			{
-				MTBAxisMeasurementOriginChangedHandler del;
-				foreach(Delegate d in MTBMeasurementOriginChangedEvent.GetInvocationList())
+				foreach(MTBAxisMeasurementOriginChangedHandler del in MTBMeasurementOriginChangedEvent.GetInvocationList())
 				{
-					del = (MTBAxisMeasurementOriginChangedHandler)d;
 					try
 					{
 						AsyncHelper.FireAndForget(this.m_UniqueName, del, new object[]{ht});
@@ -455,10 +441,8 @@ namespace ZENLELIO.MTB.MicControl
 			Hashtable ht = GetScaledPositions(position);
 			if (MTBMeasurementPositionChangedEvent!=null)
 			{
-				MTBAxisMeasurementPositionChangedHandler del;
-				foreach(Delegate d in MTBMeasurementPositionChangedEvent.GetInvocationList())
+				foreach(MTBAxisMeasurementPositionChangedHandler del in MTBMeasurementPositionChangedEvent.GetInvocationList())
 				{
-					del = (MTBAxisMeasurementPositionChangedHandler)d;
 					try
 					{
 						AsyncHelper.FireAndForget(this.m_UniqueName, del, new object[]{ht});
@@ -486,10 +470,8 @@ namespace ZENLELIO.MTB.MicControl
 			Hashtable ht = GetScaledContinualSpeeds(speed);
 			if (MTBContinualSpeedChangedEvent!=null)
 			{
-				MTBContinualSpeedChangedHandler del;
-				foreach(Delegate d in MTBContinualSpeedChangedEvent.GetInvocationList())
+				foreach(MTBContinualSpeedChangedHandler del in MTBContinualSpeedChangedEvent.GetInvocationList())
 				{
-					del = (MTBContinualSpeedChangedHandler)d;
 					try
 					{
 						AsyncHelper.FireAndForget(this.m_UniqueName, del, new object[]{ht});
@@ -515,10 +497,8 @@ namespace ZENLELIO.MTB.MicControl
 			Hashtable ht = GetScaledContinualStartSpeeds(speed);
 			if (MTBContinualStartSpeedChangedEvent!=null)
 			{
-				MTBContinualSpeedStartSpeedChangedHandler del;
-				foreach(Delegate d in MTBContinualStartSpeedChangedEvent.GetInvocationList())
+				foreach(MTBContinualSpeedStartSpeedChangedHandler del in MTBContinualStartSpeedChangedEvent.GetInvocationList())
 				{
-					del = (MTBContinualSpeedStartSpeedChangedHandler)d;
 					try
 					{
 						AsyncHelper.FireAndForget(this.m_UniqueName, del, new object[]{ht});
@@ -544,10 +524,8 @@ namespace ZENLELIO.MTB.MicControl
 			Hashtable ht = GetScaledContinualAccelerations(accel);
 			if (MTBContinualAccelerationChangedEvent!=null)
 			{
-				MTBContinualSpeedAccelerationChangedHandler del;
-				foreach(Delegate d in MTBContinualAccelerationChangedEvent.GetInvocationList())
+				foreach(MTBContinualSpeedAccelerationChangedHandler del in MTBContinualAccelerationChangedEvent.GetInvocationList())
 				{
-					del = (MTBContinualSpeedAccelerationChangedHandler)d;
 					try
 					{
 						AsyncHelper.FireAndForget(this.m_UniqueName, del, new object[]{ht});
@@ -574,10 +552,8 @@ namespace ZENLELIO.MTB.MicControl
 
 			if (MTBClosedLoopChangedEvent!=null)
 			{
-				MTBClosedLoopChangedHandler del;
-				foreach(Delegate d in MTBClosedLoopChangedEvent.GetInvocationList())
+				foreach(MTBClosedLoopChangedHandler del in MTBClosedLoopChangedEvent.GetInvocationList())
 				{
-					del = (MTBClosedLoopChangedHandler)d;
 					try
 					{
 						AsyncHelper.FireAndForget(this.m_UniqueName, del, new object[]{onOff});

@@ -93,11 +93,8 @@ namespace ZENLELIO.MTB.MicControl
 			}
 			if (MTBPositionChangedEvent != null)
 			{
-				MTBChangerPositionChangedHandler fire;
-				foreach (Delegate pDelegate in MTBPositionChangedEvent.GetInvocationList())
+				foreach (MTBChangerPositionChangedHandler fire in MTBPositionChangedEvent.GetInvocationList())
 				{
-					fire = (MTBChangerPositionChangedHandler)pDelegate;
-										
 					// --> NOTE: "If you raise an event using asynchronous invocation and use a fire-and-forget pattern,
 					// then the last statement left to execute on a secondary thread will be a call to EndInvoke,
 					// which will perform the cleanup after the asynchronous call to the delegate. This call might
@@ -132,11 +129,8 @@ namespace ZENLELIO.MTB.MicControl
 
 			if (MTBTargetPositionChangedEvent != null)
 			{
-				MTBChangerTargetPositionChangedHandler fire;
-				foreach (Delegate pDelegate in MTBTargetPositionChangedEvent.GetInvocationList())
+				foreach (MTBChangerTargetPositionChangedHandler fire in MTBTargetPositionChangedEvent.GetInvocationList())
 				{
-					fire = (MTBChangerTargetPositionChangedHandler)pDelegate;
-
 					// --> NOTE: "If you raise an event using asynchronous invocation and use a fire-and-forget pattern,
 					// then the last statement left to execute on a secondary thread will be a call to EndInvoke,
 					// which will perform the cleanup after the asynchronous call to the delegate. This call might
@@ -176,11 +170,8 @@ namespace ZENLELIO.MTB.MicControl
 			}
 			if (MTBPositionSettledEvent != null)
 			{
-				MTBChangerPositionSettledHandler fire;
-				foreach (Delegate pDelegate in MTBPositionSettledEvent.GetInvocationList())
+				foreach (MTBChangerPositionSettledHandler fire in MTBPositionSettledEvent.GetInvocationList())
 				{
-					fire = (MTBChangerPositionSettledHandler)pDelegate;
-										
 					// --> NOTE: "If you raise an event using asynchronous invocation and use a fire-and-forget pattern,
 					// then the last statement left to execute on a secondary thread will be a call to EndInvoke,
 					// which will perform the cleanup after the asynchronous call to the delegate. This call might
@@ -240,11 +231,8 @@ namespace ZENLELIO.MTB.MicControl
 		{
 			if (MTBElementConfigurationFinishedEvent != null)
 			{
-				MTBChangerElementConfigurationFinishedHandler fire;
-				foreach (Delegate pDelegate in MTBElementConfigurationFinishedEvent.GetInvocationList())
+				foreach (MTBChangerElementConfigurationFinishedHandler fire in MTBElementConfigurationFinishedEvent.GetInvocationList())
 				{
-					fire = (MTBChangerElementConfigurationFinishedHandler)pDelegate;
-										
 					// --> NOTE: "If you raise an event using asynchronous invocation and use a fire-and-forget pattern,
 					// then the last statement left to execute on a secondary thread will be a call to EndInvoke,
 					// which will perform the cleanup after the asynchronous call to the delegate. This call might

@@ -176,13 +176,10 @@ namespace ZENLELIO.MTB.MicControl
 			}
 			if (MTBLevelChangedEvent != null)
 			{
-				MTBFluorescenceLampLevelChangedHandler fire;
 				// Each subscriber is invoked separately so that one failing handler does not stop
 				// the others from being notified.
-				foreach (Delegate pDelegate in MTBLevelChangedEvent.GetInvocationList())
+				foreach (MTBFluorescenceLampLevelChangedHandler fire in MTBLevelChangedEvent.GetInvocationList())
 				{
-					fire = (MTBFluorescenceLampLevelChangedHandler)pDelegate;
-
 					// --> NOTE: "If you raise an event using asynchronous invocation and use a fire-and-forget pattern,
 					// then the last statement left to execute on a secondary thread will be a call to EndInvoke,
 					// which will perform the cleanup after the asynchronous call to the delegate. This call might
@@ -229,11 +226,8 @@ namespace ZENLELIO.MTB.MicControl
 
 			if (MTBLevelPositionChangedEvent != null)
 			{
-				MTBFluorescenceLampLevelPositionChangedHandler fire;
-				foreach (Delegate pDelegate in MTBLevelPositionChangedEvent.GetInvocationList())
+				foreach (MTBFluorescenceLampLevelPositionChangedHandler fire in MTBLevelPositionChangedEvent.GetInvocationList())
 				{
-					fire = (MTBFluorescenceLampLevelPositionChangedHandler)pDelegate;
-
 					// --> NOTE: "If you raise an event using asynchronous invocation and use a fire-and-forget pattern,
 					// then the last statement left to execute on a secondary thread will be a call to EndInvoke,
 					// which will perform the cleanup after the asynchronous call to the delegate. This call might
@@ -267,11 +261,8 @@ namespace ZENLELIO.MTB.MicControl
 
 			if (MTBWarmingUpChangedEvent != null)
 			{
-				MTBFluorescenceLampWarmingUpChangedHandler fire;
-				foreach (Delegate pDelegate in MTBWarmingUpChangedEvent.GetInvocationList())
+				foreach (MTBFluorescenceLampWarmingUpChangedHandler fire in MTBWarmingUpChangedEvent.GetInvocationList())
 				{
-					fire = (MTBFluorescenceLampWarmingUpChangedHandler)pDelegate;
-
 					// --> NOTE: "If you raise an event using asynchronous invocation and use a fire-and-forget pattern,
 					// then the last statement left to execute on a secondary thread will be a call to EndInvoke,
 					// which will perform the cleanup after the asynchronous call to the delegate. This call might

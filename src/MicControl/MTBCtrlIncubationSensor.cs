@@ -66,10 +66,8 @@ namespace ZENLELIO.MTB.MicControl
                  {
                      
                     // fire/invoke the event (call all the event handlers attached to this class)
-                     foreach (System.Delegate d in handlers.GetInvocationList())
+                     foreach (MTBIncubationSensorAvailableChangedHandler eventSnk in handlers.GetInvocationList())
                      {
-                         MTBIncubationSensorAvailableChangedHandler eventSnk;
-                         eventSnk = (MTBIncubationSensorAvailableChangedHandler)d;
                          // Only exceptions thrown synchronously by FireAndForget reach this catch;
                          // the failing handler is then unsubscribed for good and the others are
                          // still called.
