@@ -850,7 +850,7 @@ namespace ZENLELIO.MTB.MicControl
 			Hashtable ht = new Hashtable();
 			for(int i = 0; i < m_ContinualSpeedScales.Count; i++)
 			{
-				double val = ((MTBScale)m_ContinualSpeedScales.GetByIndex(i)).GetScaledValue(speed);
+				double val = m_ContinualSpeedScales.GetByIndex(i).GetScaledValue(speed);
 				ht.Add(m_ContinualSpeedScales.GetKey(i), val);
 			}
 			return ht;
@@ -866,7 +866,7 @@ namespace ZENLELIO.MTB.MicControl
 			Hashtable ht = new Hashtable();
 			for(int i = 0; i < m_ContinualStartSpeedScales.Count; i++)
 			{
-				double val = ((MTBScale)m_ContinualStartSpeedScales.GetByIndex(i)).GetScaledValue(speed);
+				double val = m_ContinualStartSpeedScales.GetByIndex(i).GetScaledValue(speed);
 				ht.Add(m_ContinualStartSpeedScales.GetKey(i), val);
 			}
 			return ht;
@@ -882,7 +882,7 @@ namespace ZENLELIO.MTB.MicControl
 			Hashtable ht = new Hashtable();
 			for(int i = 0; i < m_ContinualAccelerationScales.Count; i++)
 			{
-				double val = ((MTBScale)m_ContinualAccelerationScales.GetByIndex(i)).GetScaledValue(accel);
+				double val = m_ContinualAccelerationScales.GetByIndex(i).GetScaledValue(accel);
 				ht.Add(m_ContinualAccelerationScales.GetKey(i), val);
 			}
 			return ht;
@@ -980,8 +980,8 @@ namespace ZENLELIO.MTB.MicControl
 					{
 						// These AD bounds are taken from the default-unit scale only. They are
 						// later used to range-check values converted from any unit.
-						m_MinContinualSpeedADValue = ((MTBScale)(m_ContinualSpeedScales[m_ContinualSpeedDefaultUnit])).MinADValue;
-						m_MaxContinualSpeedADValue = ((MTBScale)(m_ContinualSpeedScales[m_ContinualSpeedDefaultUnit])).MaxADValue;
+						m_MinContinualSpeedADValue = m_ContinualSpeedScales[m_ContinualSpeedDefaultUnit].MinADValue;
+						m_MaxContinualSpeedADValue = m_ContinualSpeedScales[m_ContinualSpeedDefaultUnit].MaxADValue;
 					}
 				}
 
@@ -994,8 +994,8 @@ namespace ZENLELIO.MTB.MicControl
 						throw new MTBException(MTBResource.Instance.GetResString("errDefaultScale"), MTBExceptionCode.MTB_CFG_FILE, new object[]{m_ID});
 					else
 					{
-						m_MinContinualStartSpeedADValue = ((MTBScale)(m_ContinualStartSpeedScales[m_ContinualStartSpeedDefaultUnit])).MinADValue;
-						m_MaxContinualStartSpeedADValue = ((MTBScale)(m_ContinualStartSpeedScales[m_ContinualStartSpeedDefaultUnit])).MaxADValue;
+						m_MinContinualStartSpeedADValue = m_ContinualStartSpeedScales[m_ContinualStartSpeedDefaultUnit].MinADValue;
+						m_MaxContinualStartSpeedADValue = m_ContinualStartSpeedScales[m_ContinualStartSpeedDefaultUnit].MaxADValue;
 					}
 				}
 
@@ -1008,8 +1008,8 @@ namespace ZENLELIO.MTB.MicControl
 						throw new MTBException(MTBResource.Instance.GetResString("errDefaultScale"), MTBExceptionCode.MTB_CFG_FILE, new object[]{m_ID});
 					else
 					{
-						m_MinContinualAccelerationADValue = ((MTBScale)(m_ContinualAccelerationScales[m_ContinualAccelerationDefaultUnit])).MinADValue;
-						m_MaxContinualAccelerationADValue = ((MTBScale)(m_ContinualAccelerationScales[m_ContinualAccelerationDefaultUnit])).MaxADValue;
+						m_MinContinualAccelerationADValue = m_ContinualAccelerationScales[m_ContinualAccelerationDefaultUnit].MinADValue;
+						m_MaxContinualAccelerationADValue = m_ContinualAccelerationScales[m_ContinualAccelerationDefaultUnit].MaxADValue;
 					}
 				}
 
@@ -1372,7 +1372,7 @@ namespace ZENLELIO.MTB.MicControl
 
 			// The limit is converted to AD before the simulated-direction inversion, so the value
 			// keeps its numeric meaning and only the side swaps.
-			int adLimit = ((MTBScale)m_PositionScales[unit]).GetADValue(limit);
+			int adLimit = m_PositionScales[unit].GetADValue(limit);
 
 			// hack for inverted direction simulation
 			if (m_InvertDirectionSimulated<0)
@@ -1396,7 +1396,7 @@ namespace ZENLELIO.MTB.MicControl
 			if (IsLockedForOtherClient(clientID)) 
 				throw new MTBException(MTBResource.Instance.GetResString("errWrongLockingID"), MTBExceptionCode.MTB_WRONG_LOCKING_ID);
 
-			int adLimit = ((MTBScale)m_PositionScales[unit]).GetADValue(limit);
+			int adLimit = m_PositionScales[unit].GetADValue(limit);
 
 			// hack for inverted direction simulation
 			if (m_InvertDirectionSimulated<0)
@@ -1434,8 +1434,8 @@ namespace ZENLELIO.MTB.MicControl
 			}
 
 			// The result is scaled from the cache for the (possibly inverted) side. An unknown
-			// unit throws on the null cast.
-			return ((MTBScale)m_PositionScales[unit]).GetScaledValue(upper?m_UpperSWLimit:m_LowerSWLimit);
+			// unit is refused by the scale lookup.
+			return m_PositionScales[unit].GetScaledValue(upper?m_UpperSWLimit:m_LowerSWLimit);
 		}
 		
 		/// <summary>
@@ -1534,7 +1534,7 @@ namespace ZENLELIO.MTB.MicControl
 
 			// The position is converted to AD with the position scale for the unit before the
 			// driver call.
-			int adPosition = ((MTBScale)m_PositionScales[unit]).GetADValue(position);
+			int adPosition = m_PositionScales[unit].GetADValue(position);
 			return SetMeasurementPositionCmd(adPosition);
 		}
 
@@ -1549,7 +1549,7 @@ namespace ZENLELIO.MTB.MicControl
 			if (IsLockedForOtherClient(clientID)) 
 				throw new MTBException(MTBResource.Instance.GetResString("errWrongLockingID"), MTBExceptionCode.MTB_WRONG_LOCKING_ID);
 
-			int adPosition = ((MTBScale)m_PositionScales[unit]).GetADValue(position);
+			int adPosition = m_PositionScales[unit].GetADValue(position);
 			return SetMeasurementPositionCmd(adPosition);
 		}
 
@@ -1568,7 +1568,7 @@ namespace ZENLELIO.MTB.MicControl
 				OnMeasurementPositionChanged(position);
 				m_MeasurementPosition = position;
 			}
-			return ((MTBScale)m_PositionScales[unit]).GetScaledValue(m_MeasurementPosition);
+			return m_PositionScales[unit].GetScaledValue(m_MeasurementPosition);
 		}
 
 
@@ -1583,7 +1583,7 @@ namespace ZENLELIO.MTB.MicControl
 			if (IsLocked) 
 				throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.MTB_ALREADY_LOCKED);
 
-			int adOrigin = ((MTBScale)m_PositionScales[unit]).GetADValue(origin);
+			int adOrigin = m_PositionScales[unit].GetADValue(origin);
 			return SetMeasurementOriginCmd(adOrigin);
 		}
 
@@ -1599,7 +1599,7 @@ namespace ZENLELIO.MTB.MicControl
 			if (IsLockedForOtherClient(clientID)) 
 				throw new MTBException(MTBResource.Instance.GetResString("errWrongLockingID"), MTBExceptionCode.MTB_WRONG_LOCKING_ID);
 
-			int adOrigin = ((MTBScale)m_PositionScales[unit]).GetADValue(origin);
+			int adOrigin = m_PositionScales[unit].GetADValue(origin);
 			return SetMeasurementOriginCmd(adOrigin);
 		}
 
@@ -1617,7 +1617,7 @@ namespace ZENLELIO.MTB.MicControl
 				OnMeasurementOriginChanged(origin);
 				m_MeasurementOrigin = origin;
 			}
-			return ((MTBScale)m_PositionScales[unit]).GetScaledValue(m_MeasurementOrigin);
+			return m_PositionScales[unit].GetScaledValue(m_MeasurementOrigin);
 		}
 
 
@@ -1709,8 +1709,8 @@ namespace ZENLELIO.MTB.MicControl
 		/// <returns> The minimum speed setable.</returns>
 		public double GetMinContinualSpeed(string unit)
 		{
-			// Limits are looked up per unit. A unit with no scale throws on the null cast.
-			return  ((MTBScale)(m_ContinualSpeedScales[unit])).MinScaledValue;
+			// Limits are looked up per unit. A unit with no scale is refused by the lookup.
+			return m_ContinualSpeedScales[unit].MinScaledValue;
 		}
 
 		/// <summary>
@@ -1719,7 +1719,7 @@ namespace ZENLELIO.MTB.MicControl
 		/// <returns> The maximum speed setable.</returns>
 		public double GetMaxContinualSpeed(string unit)
 		{
-			return  ((MTBScale)(m_ContinualSpeedScales[unit])).MaxScaledValue;
+			return m_ContinualSpeedScales[unit].MaxScaledValue;
 		}
 
 		/// <summary>
@@ -1728,7 +1728,7 @@ namespace ZENLELIO.MTB.MicControl
 		/// <returns> The minimum start speed setable.</returns>
 		public double GetMinContinualStartSpeed(string unit)
 		{
-			return  ((MTBScale)(m_ContinualStartSpeedScales[unit])).MinScaledValue;
+			return m_ContinualStartSpeedScales[unit].MinScaledValue;
 		}
 
 		/// <summary>
@@ -1737,7 +1737,7 @@ namespace ZENLELIO.MTB.MicControl
 		/// <returns> The maximum start speed setable.</returns>
 		public double GetMaxContinualStartSpeed(string unit)
 		{
-			return  ((MTBScale)(m_ContinualStartSpeedScales[unit])).MaxScaledValue;
+			return m_ContinualStartSpeedScales[unit].MaxScaledValue;
 		}
 
 		/// <summary>
@@ -1746,7 +1746,7 @@ namespace ZENLELIO.MTB.MicControl
 		/// <returns> The minimum acceleration setable.</returns>
 		public double GetMinContinualAcceleration(string unit)
 		{
-			return  ((MTBScale)(m_ContinualAccelerationScales[unit])).MinScaledValue;
+			return m_ContinualAccelerationScales[unit].MinScaledValue;
 		}
 
 		/// <summary>
@@ -1755,7 +1755,7 @@ namespace ZENLELIO.MTB.MicControl
 		/// <returns> The maximum acceleration setable.</returns>
 		public double GetMaxContinualAcceleration(string unit)
 		{
-			return  ((MTBScale)(m_ContinualAccelerationScales[unit])).MaxScaledValue;
+			return m_ContinualAccelerationScales[unit].MaxScaledValue;
 		}
 
 		/// <summary>
@@ -1769,7 +1769,7 @@ namespace ZENLELIO.MTB.MicControl
 			int cs = ReadContinualSpeed();
 			OnContinualSpeedChanged(cs);
 			m_ContinualSpeed = cs;
-			return  ((MTBScale)(m_ContinualSpeedScales[unit])).GetScaledValue(m_ContinualSpeed);
+			return m_ContinualSpeedScales[unit].GetScaledValue(m_ContinualSpeed);
 		}
 
 		/// <summary>
@@ -1783,8 +1783,8 @@ namespace ZENLELIO.MTB.MicControl
 				throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.MTB_ALREADY_LOCKED);
 
 			// The requested value is converted to AD with the scale for the given unit. An unknown
-			// unit yields a null lookup and throws on the cast call.
-			int speed = ((MTBScale)(m_ContinualSpeedScales[unit])).GetADValue(continualSpeed);
+			// unit is refused by the scale lookup.
+			int speed = m_ContinualSpeedScales[unit].GetADValue(continualSpeed);
 
 			// The range check happens in AD counts against the default-unit bounds. Out-of-range
 			// values return false without firing an event or touching the cache.
@@ -1809,7 +1809,7 @@ namespace ZENLELIO.MTB.MicControl
 			if (IsLockedForOtherClient(clientID)) 
 				throw new MTBException(MTBResource.Instance.GetResString("errWrongLockingID"), MTBExceptionCode.MTB_WRONG_LOCKING_ID);
 
-			int speed = ((MTBScale)(m_ContinualSpeedScales[unit])).GetADValue(continualSpeed);
+			int speed = m_ContinualSpeedScales[unit].GetADValue(continualSpeed);
 
 			if ((speed < m_MinContinualSpeedADValue) || (speed > m_MaxContinualSpeedADValue))
 				return false;
@@ -1846,7 +1846,7 @@ namespace ZENLELIO.MTB.MicControl
 			int css = ReadContinualStartSpeed();
 			OnContinualStartSpeedChanged(css);
 			m_ContinualStartSpeed = css;
-			return  ((MTBScale)(m_ContinualStartSpeedScales[unit])).GetScaledValue(css);
+			return m_ContinualStartSpeedScales[unit].GetScaledValue(css);
 		}
 
 		/// <summary>
@@ -1862,7 +1862,7 @@ namespace ZENLELIO.MTB.MicControl
 			if (IsLocked) 
 				throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.MTB_ALREADY_LOCKED);
 
-			int speed = ((MTBScale)(m_ContinualStartSpeedScales[unit])).GetADValue(continualSpeed);
+			int speed = m_ContinualStartSpeedScales[unit].GetADValue(continualSpeed);
 
 			// The AD range check uses the start-speed bounds read from the default-unit scale in
 			// InitFromXML.
@@ -1889,7 +1889,7 @@ namespace ZENLELIO.MTB.MicControl
 			if (IsLockedForOtherClient(clientID)) 
 				throw new MTBException(MTBResource.Instance.GetResString("errWrongLockingID"), MTBExceptionCode.MTB_WRONG_LOCKING_ID);
 
-			int speed = ((MTBScale)(m_ContinualStartSpeedScales[unit])).GetADValue(continualSpeed);
+			int speed = m_ContinualStartSpeedScales[unit].GetADValue(continualSpeed);
 
 			if ((speed < m_MinContinualStartSpeedADValue) || (speed > m_MaxContinualStartSpeedADValue))
 				return false ;
@@ -1925,7 +1925,7 @@ namespace ZENLELIO.MTB.MicControl
 			int ca = ReadContinualAcceleration();
 			OnContinualAccelerationChanged(ca);
 			m_ContinualAcceleration = ca;
-			return  ((MTBScale)(m_ContinualAccelerationScales[unit])).GetScaledValue(ca);
+			return m_ContinualAccelerationScales[unit].GetScaledValue(ca);
 		}
 
 		/// <summary>
@@ -1941,7 +1941,7 @@ namespace ZENLELIO.MTB.MicControl
 			if (IsLocked) 
 				throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.MTB_ALREADY_LOCKED);
 
-			int accel = ((MTBScale)(m_ContinualAccelerationScales[unit])).GetADValue(continualAcceleration);
+			int accel = m_ContinualAccelerationScales[unit].GetADValue(continualAcceleration);
 
 
 			// The AD range check uses the acceleration bounds from the default-unit scale.
@@ -1968,7 +1968,7 @@ namespace ZENLELIO.MTB.MicControl
 			if (IsLockedForOtherClient(clientID)) 
 				throw new MTBException(MTBResource.Instance.GetResString("errWrongLockingID"), MTBExceptionCode.MTB_WRONG_LOCKING_ID);
 
-			int accel = ((MTBScale)(m_ContinualAccelerationScales[unit])).GetADValue(continualAcceleration);
+			int accel = m_ContinualAccelerationScales[unit].GetADValue(continualAcceleration);
 
 			if ((accel < m_MinContinualAccelerationADValue) || (accel > m_MaxContinualAccelerationADValue))
 				return false;
@@ -2002,11 +2002,11 @@ namespace ZENLELIO.MTB.MicControl
 			// actually sits gets the entry from position 0, swapping the two. Example: keys [a, b,
 			// c] with default b gives 0→b, 1→a, 2→c.
 			if (index==0)
-				return ((MTBScale)(m_ContinualSpeedScales[m_ContinualSpeedDefaultUnit])).Unit;
+				return m_ContinualSpeedScales[m_ContinualSpeedDefaultUnit].Unit;
 			else if ((string)m_ContinualSpeedScales.GetKey(index) == m_ContinualSpeedDefaultUnit)
-				return ((MTBScale)(m_ContinualSpeedScales.GetByIndex(0))).Unit;
+				return m_ContinualSpeedScales.GetByIndex(0).Unit;
 			else
-				return ((MTBScale)(m_ContinualSpeedScales.GetByIndex(index))).Unit;
+				return m_ContinualSpeedScales.GetByIndex(index).Unit;
 		}
 
 		/// <summary>
@@ -2028,11 +2028,11 @@ namespace ZENLELIO.MTB.MicControl
 			// The same swap rule applies: index 0 is the default unit, and the default unit's own
 			// slot returns the entry at position 0.
 			if (index==0)
-				return ((MTBScale)(m_ContinualStartSpeedScales[m_ContinualStartSpeedDefaultUnit])).Unit;
+				return m_ContinualStartSpeedScales[m_ContinualStartSpeedDefaultUnit].Unit;
 			else if ((string)m_ContinualStartSpeedScales.GetKey(index) == m_ContinualStartSpeedDefaultUnit)
-				return ((MTBScale)(m_ContinualStartSpeedScales.GetByIndex(0))).Unit;
+				return m_ContinualStartSpeedScales.GetByIndex(0).Unit;
 			else
-				return ((MTBScale)(m_ContinualStartSpeedScales.GetByIndex(index))).Unit;
+				return m_ContinualStartSpeedScales.GetByIndex(index).Unit;
 		}
 
 		/// <summary>
@@ -2054,11 +2054,11 @@ namespace ZENLELIO.MTB.MicControl
 			// The same swap rule applies: index 0 is the default unit, and the default unit's own
 			// slot returns the entry at position 0.
 			if (index==0)
-				return ((MTBScale)(m_ContinualAccelerationScales[m_ContinualAccelerationDefaultUnit])).Unit;
+				return m_ContinualAccelerationScales[m_ContinualAccelerationDefaultUnit].Unit;
 			else if ((string)m_ContinualAccelerationScales.GetKey(index) == m_ContinualAccelerationDefaultUnit)
-				return ((MTBScale)(m_ContinualAccelerationScales.GetByIndex(0))).Unit;
+				return m_ContinualAccelerationScales.GetByIndex(0).Unit;
 			else
-				return ((MTBScale)(m_ContinualAccelerationScales.GetByIndex(index))).Unit;
+				return m_ContinualAccelerationScales.GetByIndex(index).Unit;
 		}
 
 		#endregion
