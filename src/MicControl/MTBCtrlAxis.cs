@@ -949,19 +949,19 @@ namespace ZENLELIO.MTB.MicControl
 			try 
 			{
 				// get the max move range
-				XmlNode axisRangeNode = node["MaxMoveRange"];
+				XmlNode valueNode = node["MaxMoveRange"];
 				// int.Parse throws on a malformed value, which ends up as the wrapped config
 				// exception below. If the node is missing, the default stays int.MaxValue.
-				if (axisRangeNode!=null)
-					m_MaxMoveRange = int.Parse(axisRangeNode.InnerXml);
+				if (valueNode!=null)
+					m_MaxMoveRange = int.Parse(valueNode.InnerXml);
 
 				// get if a joystick is configurde for the axis
-				axisRangeNode = node["Joystick"];
-				if (axisRangeNode!=null)
+				valueNode = node["Joystick"];
+				if (valueNode!=null)
 				{
 					// Boolean.Parse accepts only "True" or "False", case-insensitive. Any other
 					// text fails the whole InitFromXML.
-					m_JoystickConfigured = Boolean.Parse(axisRangeNode.InnerXml);
+					m_JoystickConfigured = Boolean.Parse(valueNode.InnerXml);
 				}
 
 				// get the scales for continuous speed and its default unit
@@ -1014,11 +1014,11 @@ namespace ZENLELIO.MTB.MicControl
 				}
 
 				// get the trigger modes
-				axisRangeNode = node["TriggerModes"];
+				valueNode = node["TriggerModes"];
 				// Trailing spaces and commas are trimmed, so a flag list such as "A, B, " still
 				// parses through Enum.Parse as a combined MTBAxisTriggerMode value.
-				if (axisRangeNode!=null)
-					m_AvailableTriggerModes = (MTBAxisTriggerMode)Enum.Parse(typeof(MTBAxisTriggerMode), axisRangeNode.InnerXml.TrimEnd( new char[]{' ', ','} ));				
+				if (valueNode!=null)
+					m_AvailableTriggerModes = (MTBAxisTriggerMode)Enum.Parse(typeof(MTBAxisTriggerMode), valueNode.InnerXml.TrimEnd( new char[]{' ', ','} ));				
 			}
 			catch(Exception ex)
 			{

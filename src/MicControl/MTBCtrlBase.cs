@@ -40,7 +40,7 @@ namespace ZENLELIO.MTB.MicControl
 		/// <summary>
 		/// Raw busy state; IsBusy reports it only while at least one client monitors.
 		/// </summary>
-		protected BusyState m_IsBusy;
+		protected BusyState m_BusyState;
 
 		public MTBCtrlBase()
 		{
@@ -51,7 +51,7 @@ namespace ZENLELIO.MTB.MicControl
 			// duplicates; an empty list means nobody monitors, and IsBusy then reads false.
 			m_MonitoringClientIDs = new System.Collections.ArrayList();
 
-			m_IsBusy = BusyState.NotBusy;
+			m_BusyState = BusyState.NotBusy;
 
 		}
 
@@ -141,8 +141,8 @@ namespace ZENLELIO.MTB.MicControl
 
 		public virtual BusyState IsBusyState 
 		{
-			get { return m_IsBusy; }
-			set { m_IsBusy = value; }
+			get { return m_BusyState; }
+			set { m_BusyState = value; }
 		}
 		/// <summary>
 		/// Handlers run synchronously, in subscription order, on the calling thread; an exception
@@ -413,16 +413,15 @@ namespace ZENLELIO.MTB.MicControl
 		/// <returns>true, if the hardware says it ready, false if there was a problem</returns>
 		public virtual bool WaitReady(int timeout)
 		{
-			// The timeout in ms is converted to DateTime ticks of 100 ns each, that is 10000 per
-			// ms, so 500 ms gives 5,000,000 ticks; the cast to long before multiplying keeps large
-			// timeouts from overflowing int.
-			long milliTicks = (long)timeout * 10000;
+			// The timeout in ms is converted to DateTime ticks of 100 ns each, so 500 ms gives
+			// 5,000,000 ticks; TicksPerMillisecond is a long, so large timeouts do not overflow int.
+			long timeoutTicks = timeout * TimeSpan.TicksPerMillisecond;
 
 			DateTime start = DateTime.Now;
 
 			// Polls every 10 ms; because IsBusy is false without monitors, an unmonitored
 			// component returns true at once.
-			while (IsBusy && ((DateTime.Now - start).Ticks < milliTicks))
+			while (IsBusy && ((DateTime.Now - start).Ticks < timeoutTicks))
 				Thread.Sleep(10);
 
 			// Checked once more after the loop, so a component that is still busy when the time
@@ -440,7 +439,7 @@ namespace ZENLELIO.MTB.MicControl
 				if (!IsMonitoring)
 					return false;
 
-				return (m_IsBusy != BusyState.NotBusy); 
+				return (m_BusyState != BusyState.NotBusy); 
 			}
 		}
 

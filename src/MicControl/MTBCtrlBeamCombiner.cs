@@ -76,9 +76,9 @@ namespace ZENLELIO.MTB.MicControl
                         m_Wavelength = 0;
                 }
             }
-            catch (Exception iD)
+            catch (Exception ex)
             {
-                throw new MTBException(MTBResource.Instance.GetResString("errConfigFile"), MTBException.MTB_E_INVALIDINIFILE, iD, "BeamCombiner \"" + this.Name + "\"");
+                throw new MTBException(MTBResource.Instance.GetResString("errConfigFile"), MTBException.MTB_E_INVALIDINIFILE, ex, "BeamCombiner \"" + this.Name + "\"");
             }
 
             // The check is skipped once the base or an earlier step has already marked a change.
