@@ -349,26 +349,26 @@ namespace ZENLELIO.MTB.MicControl
                 return;
             // Bits 8..15 of a CAN-spec byte select a second row of the array and are folded back
             // to 0..7 below, so a caller may pass a 16-bit position within one spec byte.
-            bool b = (bitNr >= 8);
+            bool bHighHalf = (bitNr >= 8);
             // Only spec bytes 5..8 move to another row; every other byte number keeps its row and
             // only has bit 8..15 reduced to 0..7. Example: byte 7 bit 9 becomes row 3 bit 1, while
             // byte 7 bit 1 becomes row 1 bit 1.
             switch (byteNr)
             {
                 case 5:
-                    byteNr = (short)(1 + (b ? 1 : 0));
+                    byteNr = (short)(1 + (bHighHalf ? 1 : 0));
                     break;
                 case 6:
-                    byteNr = (short)(3 + (b ? 1 : 0));
+                    byteNr = (short)(3 + (bHighHalf ? 1 : 0));
                     break;
                 case 7:
-                    byteNr = (short)(1 + (b ? 2 : 0));
+                    byteNr = (short)(1 + (bHighHalf ? 2 : 0));
                     break;
                 case 8:
-                    byteNr = (short)(2 + (b ? 2 : 0));
+                    byteNr = (short)(2 + (bHighHalf ? 2 : 0));
                     break;
             }
-            bitNr -= (short)(b ? 8 : 0);
+            bitNr -= (short)(bHighHalf ? 8 : 0);
         }
 
         /// <summary>
@@ -411,8 +411,7 @@ namespace ZENLELIO.MTB.MicControl
             MapIx(ref byteNumber, ref bitNumber);
             // Shifts the stored byte right and tests bit 0, so bitNumber must be 0..7 after
             // mapping.
-            bool b = ((m_Bytes[byteNumber] >> bitNumber) & 1) == 1;
-            return b;
+            return ((m_Bytes[byteNumber] >> bitNumber) & 1) == 1;
         }
 
         /// <summary>
@@ -684,11 +683,11 @@ namespace ZENLELIO.MTB.MicControl
 
             try
             {
-                XmlNode node2 = node["Magnification"];
+                XmlNode magnificationNode = node["Magnification"];
                 // workaround: new devices without Magification
-                if (node2 != null)
+                if (magnificationNode != null)
                 {
-                    m_Magnification = double.Parse(node2.InnerXml, CultureInfo.InvariantCulture);
+                    m_Magnification = double.Parse(magnificationNode.InnerXml, CultureInfo.InvariantCulture);
                 }
             }
             catch (Exception e)
@@ -718,14 +717,14 @@ namespace ZENLELIO.MTB.MicControl
         {
             // The incoming total is multiplied by this port's own factor, e.g. 20.0 * 1.25 = 25.0,
             // and that product is passed on to the base as the new total.
-            double newRoundedMagnification = magnParams.TotalMagnification * m_Magnification;
+            double newTotalMagnification = magnParams.TotalMagnification * m_Magnification;
             // Raised before the stored total is overwritten, because the handler compares against
             // the old value to suppress repeats.
-            OnMTBTotalMagnificationChanged(newRoundedMagnification);
-            m_MagnificationParameters.TotalMagnification = newRoundedMagnification;
+            OnMTBTotalMagnificationChanged(newTotalMagnification);
+            m_MagnificationParameters.TotalMagnification = newTotalMagnification;
             // magnParams is changed in place, so after this call the caller's object holds the
             // total including this port's factor.
-            magnParams.TotalMagnification = newRoundedMagnification;
+            magnParams.TotalMagnification = newTotalMagnification;
             base.UpdateTotalMagnification(magnParams);
         }
 
@@ -856,11 +855,11 @@ namespace ZENLELIO.MTB.MicControl
 
             try
             {
-                XmlNode node2 = node.SelectSingleNode("Camera/CameraId");
+                XmlNode cameraIdNode = node.SelectSingleNode("Camera/CameraId");
                 // workaround: new devices without Camera-ID
-                if (node2 != null)
+                if (cameraIdNode != null)
                 {
-                    m_CameraID = node2.InnerXml;
+                    m_CameraID = cameraIdNode.InnerXml;
                 }
             }
             catch (Exception e)

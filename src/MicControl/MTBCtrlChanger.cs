@@ -207,9 +207,8 @@ namespace ZENLELIO.MTB.MicControl
 				int k = 0;
 				foreach (Delegate pDelegate in delegates)
 				{
-					MTBChangerElementConfigurationChangedHandler changed = (MTBChangerElementConfigurationChangedHandler)pDelegate;
 					ManualResetEvent resetEvent = new ManualResetEvent(false);
-					AsyncHelper.FireAcknowledge((Delegate)changed,resetEvent,new object[] { });
+					AsyncHelper.FireAcknowledge(pDelegate,resetEvent,new object[] { });
 					events[k++] = resetEvent;
 				}
 
@@ -342,7 +341,7 @@ namespace ZENLELIO.MTB.MicControl
 					true
 					);
 
-				MTBCtrlChangerElement elem = (MTBCtrlChangerElement)Activator.CreateInstance(t,new object[]{(object)this,elementPosition});
+				MTBCtrlChangerElement elem = (MTBCtrlChangerElement)Activator.CreateInstance(t,new object[]{this,elementPosition});
 
 				// InitFromXML may set its own position; it is overwritten with elementPosition so
 				// the caller's slot wins.
@@ -375,7 +374,7 @@ namespace ZENLELIO.MTB.MicControl
 				OnElementConfigurationChanged();
 			}
 
-			//Alt­element freigeben!
+			//Altelement freigeben!
 			// An empty slot has no old element.
 			if (m_Elements[elem.Position] != null)
 				m_Elements[elem.Position].Dispose();
@@ -425,7 +424,7 @@ namespace ZENLELIO.MTB.MicControl
 				string val = node["NumberOfPositions"].InnerXml;
 				m_MaxPosition = short.Parse(val);
 				// One slot for each configured position. Slots without an Element node stay null.
-				m_Elements = new MTBCtrlChangerElement[(int)m_MaxPosition]; //Array für Revolver-Elemente
+				m_Elements = new MTBCtrlChangerElement[m_MaxPosition]; //Array für Revolver-Elemente
 				
 				InitSimulationComponent(node,new object[]{m_Device.SimulationDevice,CanID.ToString(),((int)m_Motorization).ToString(),m_MaxPosition});
 			}
@@ -435,39 +434,33 @@ namespace ZENLELIO.MTB.MicControl
 			}
 
 			//ChangerElement-Knoten auswerten...
-			XmlNode objectiveNode = node["ChangerElements"];
+			XmlNode elementsNode = node["ChangerElements"];
 			
 			//.. wenn ChangerElement-Knoten existiert.
-			if (null != objectiveNode)
+			if (null != elementsNode)
 			{
-				string klass;
-				object[] args;
-				Type t;
-				MTBCtrlChangerElement elem;
-				MTBCtrlChangerElement toInitFrom;
-
 				//alle ChangerElement-Elemente auswerten
-				foreach (XmlNode cNode in objectiveNode.SelectNodes("Element"))
+				foreach (XmlNode cNode in elementsNode.SelectNodes("Element"))
 				{
 					try
 					{
 						// clsName enthält sowohl für simulierte als auch reale Geräte den Namen der
 						// Klasse (z.B. MTBCtrlObjectiveElement)
-						klass = cNode.Attributes["Class"].InnerXml;
+						string clsName = cNode.Attributes["Class"].InnerXml;
 						
 						// Element-Instanz erzeugen
-						args = new object[2] {this,0};
-						t = Type.GetType(
+						object[] args = new object[2] {this,0};
+						Type t = Type.GetType(
 							string.Format("ZENLELIO.MTB.MicControl.{0}, MicControl, Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488"
-							, klass
+							, clsName
 							, Assembly.GetExecutingAssembly().GetName().Version.ToString()
 							),
 							true
 							);
-						elem = (MTBCtrlChangerElement)Activator.CreateInstance(t,args);
+						MTBCtrlChangerElement elem = (MTBCtrlChangerElement)Activator.CreateInstance(t,args);
 
 						//Aktuellen Config-Knoten des vorhandenen Objektes...
-						toInitFrom = null;
+						MTBCtrlChangerElement toInitFrom = null;
 
 						//... nur, wenn es sich bei toCompare um eine MTBCtrlChanger handelt...
 						if (null != toCompare)
@@ -504,41 +497,38 @@ namespace ZENLELIO.MTB.MicControl
 			{
 				if(false == m_ConfigurationHasChanged)
 				{
-					if (false == m_ConfigurationHasChanged)
+					//prüfen, ob sich innerhalb der Einzelelemente die Config geändert hat
+					bool changed = false;
+					// A slot that the XML leaves empty counts as changed when the existing
+					// instance holds an element there.
+					for (int i=0; i < m_Elements.Length; i++)
 					{
-						//prüfen, ob sich innerhalb der Einzelelemente die Config geändert hat
-						bool changed = false;
-						// A slot that the XML leaves empty counts as changed when the existing
-						// instance holds an element there.
-						for (int i=0; i < m_Elements.Length; i++)
+						if (m_Elements[i] == null ? inst.m_Elements[i] != null : m_Elements[i].ConfigurationHasChanged)
 						{
-							if (m_Elements[i] == null ? inst.m_Elements[i] != null : m_Elements[i].ConfigurationHasChanged)
-							{
-								//ein Element hat sich bei der Config geändert
-								changed = true;
-								break;
-							}
+							//ein Element hat sich bei der Config geändert
+							changed = true;
+							break;
 						}
+					}
 
-						//Event nur feuern, wenn sich (mindestens) ein Element geändert hat
-						if (changed)
+					//Event nur feuern, wenn sich (mindestens) ein Element geändert hat
+					if (changed)
+					{
+						// The new elements are copied into the existing instance, so clients
+						// holding that instance see the change. Its old elements are disposed
+						// between the changed and finished events.
+						inst.OnElementConfigurationChanged();
+						
+						//alle alten Elemente löschen
+						foreach (MTBCtrlChangerElement element in inst.m_Elements)
 						{
-							// The new elements are copied into the existing instance, so clients
-							// holding that instance see the change. Its old elements are disposed
-							// between the changed and finished events.
-							inst.OnElementConfigurationChanged();
-							
-							//alle alten Elemente löschen
-							foreach (MTBCtrlChangerElement element in inst.m_Elements)
-							{
-								if (element != null)
-									element.Dispose();
-							}
-							//alle neuen Elemente einfügen
-							m_Elements.CopyTo(inst.m_Elements, 0);
-
-							inst.OnElementConfigurationFinished();
+							if (element != null)
+								element.Dispose();
 						}
+						//alle neuen Elemente einfügen
+						m_Elements.CopyTo(inst.m_Elements, 0);
+
+						inst.OnElementConfigurationFinished();
 					}
 				}
 			}

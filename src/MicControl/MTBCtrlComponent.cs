@@ -198,9 +198,9 @@ namespace ZENLELIO.MTB.MicControl
 			// The simulation type is resolved in the MTBSimulation assembly, which is expected to
 			// carry the same version as the executing assembly. Type.GetType with throwOnError
 			// true throws if the type cannot be loaded.
-			string fullttypeName = String.Format("{0},MTBSimulation , Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488",
+			string fullTypeName = String.Format("{0},MTBSimulation , Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488",
 				className, Assembly.GetExecutingAssembly().GetName().Version.ToString());
-			Type t = Type.GetType(fullttypeName, true);
+			Type t = Type.GetType(fullTypeName, true);
 
 			if (MTBConnectionCenter.MTBTraceSwitch.TraceVerbose)
 			{
@@ -698,7 +698,7 @@ namespace ZENLELIO.MTB.MicControl
 		/// </summary>
 		public IMTBDevice GetDevice()
 		{ 
-			return m_Device as IMTBDevice;
+			return m_Device;
 		}
 
 		/// <summary>Property for synchronous command set timeout
@@ -724,7 +724,7 @@ namespace ZENLELIO.MTB.MicControl
 		{
 			get 
 			{ 
-				return m_ObservationPathNode as IMTBLightPathNode; 
+				return m_ObservationPathNode; 
 			}
 		}
 
@@ -734,7 +734,7 @@ namespace ZENLELIO.MTB.MicControl
 		{
 			get 
 			{ 
-				return m_ReflectedLightPathNode as IMTBLightPathNode; 
+				return m_ReflectedLightPathNode; 
 			}
 		}
 
@@ -744,7 +744,7 @@ namespace ZENLELIO.MTB.MicControl
 		{
 			get 
 			{ 
-				return m_TransmittedLightPathNode as IMTBLightPathNode; 
+				return m_TransmittedLightPathNode; 
 			}
 		}
 
@@ -768,7 +768,7 @@ namespace ZENLELIO.MTB.MicControl
 				// If the exact upper-case name is not found, trailing digits and underscores are
 				// removed and the lookup is tried again. For example, "MOVE_2" falls back to
 				// "MOVE". If neither is found, the result is the enum's default value.
-				functionName = functionName.TrimEnd(new char[]{'_', '1', '2', '3', '4', '5', '6', '7', '8', '8', '9', '0'});
+				functionName = functionName.TrimEnd(new char[]{'_', '1', '2', '3', '4', '5', '6', '7', '8', '9', '0'});
 				m_AvailableCmdSetModes.TryGetValue(functionName, out cmdSetModes);
 			}
 			return cmdSetModes;
