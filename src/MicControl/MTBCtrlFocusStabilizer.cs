@@ -151,7 +151,7 @@ namespace ZENLELIO.MTB.MicControl
         protected virtual MTBOnOff ReadStabilizePeriodically(out MTBFocusStabilizerPeriodicallyOnOffChangedReason reason)
         {
             reason = 0;
-            return (MTBOnOff)0;
+            return MTBOnOff.Off;
         }
         
     
@@ -212,7 +212,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </returns>
         protected virtual MTBOnOff ReadExclusiveMode()
         {
-            return 0;
+            return MTBOnOff.Off;
         }
 
 
@@ -255,12 +255,12 @@ namespace ZENLELIO.MTB.MicControl
             // since this path has no change check.
             if (!IsMonitoring)
             {
-                MTBFocusStabilizerPeriodicallyOnOffChangedReason rea;
-                MTBOnOff onOff = ReadStabilizePeriodically(out rea);
+                MTBFocusStabilizerPeriodicallyOnOffChangedReason readReason;
+                MTBOnOff onOff = ReadStabilizePeriodically(out readReason);
                 // The event is raised before the cache is overwritten, which keeps the order used
                 // by the other getters.
-                OnMTBPeriodicallyOnOffChanged(onOff, rea);
-                m_Reason = rea;
+                OnMTBPeriodicallyOnOffChanged(onOff, readReason);
+                m_Reason = readReason;
                 m_OnOff = onOff;
             }
             reason = m_Reason;
@@ -453,9 +453,9 @@ namespace ZENLELIO.MTB.MicControl
             // Otherwise the cached raw value is used.
             if (!IsMonitoring)
             {
-                int dev = ReadDeviation();
-                OnMTBDeviationChangedEvent(dev);
-                m_Deviation = dev;
+                int deviation = ReadDeviation();
+                OnMTBDeviationChangedEvent(deviation);
+                m_Deviation = deviation;
             }
             // The raw deviation is converted with the focus axis scale for the requested unit.
             // This requires FinishInitialization to have succeeded.

@@ -324,7 +324,7 @@ namespace ZENLELIO.MTB.MicControl
                 // Transmit is kept.
                 XmlNode subnode = node["LightPathLocation"]; //backward compatibility
                 if(null != subnode)
-                    m_LightPathLocation = (MTBLightPathLocations)Enum.Parse(typeof(MTBLightPathLocations), node["LightPathLocation"].InnerXml.TrimEnd(new char[] { ' ', ',' }), true);
+                    m_LightPathLocation = (MTBLightPathLocations)Enum.Parse(typeof(MTBLightPathLocations), subnode.InnerXml.TrimEnd(new char[] { ' ', ',' }), true);
             }
             catch (Exception e)
             {
