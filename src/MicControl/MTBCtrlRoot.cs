@@ -107,7 +107,7 @@ namespace ZENLELIO.MTB.MicControl
 						{
 							// Passes the IDs as string[] rather than object[] so the handler
 							// signature matches.
-							AsyncHelper.FireAndForget(m_UniqueName, eventHandler, new object[] {changedConfigComponents.ToArray(Type.GetType("System.String"))});
+							AsyncHelper.FireAndForget(m_UniqueName, eventHandler, new object[] {changedConfigComponents.ToArray(typeof(string))});
 						}
 						catch (Exception ex)
 						{
@@ -241,11 +241,11 @@ namespace ZENLELIO.MTB.MicControl
 					Assembly assembly = Assembly.GetExecutingAssembly();
 					// Class names resolve only inside ZENLELIO.MTB.MicControl with the executing
 					// assembly's version, so device classes must live in that signed assembly.
-					Type TypeDevice = Type.GetType(string.Format("ZENLELIO.MTB.MicControl.{0}, MicControl, Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488", strClassName, assembly.GetName().Version), true);
+					Type deviceType = Type.GetType(string.Format("ZENLELIO.MTB.MicControl.{0}, MicControl, Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488", strClassName, assembly.GetName().Version), true);
 					object[] constructorArgs = new object[] {this};
 					// Every device class needs a constructor taking this root as its only
 					// argument.
-					MTBCtrlDevice deviceCtrl = (MTBCtrlDevice)Activator.CreateInstance(TypeDevice, constructorArgs);
+					MTBCtrlDevice deviceCtrl = (MTBCtrlDevice)Activator.CreateInstance(deviceType, constructorArgs);
 					MTBCtrlDevice toCompareDevice = null;
 					// Devices are matched to the compared root by position: the n-th created
 					// device is compared with the n-th old one; skipped inactive nodes shift this

@@ -69,7 +69,7 @@ namespace ZENLELIO.MTB.MicControl
 			{
 				if (predecessorSuccessors != null)
 				{
-					predecessorSuccessors.Add((NodeInfo)m_Successors[i]);
+					predecessorSuccessors.Add(m_Successors[i]);
 					m_Predecessor.LightPathNode.m_SuccessorIsInLight.Add(m_SuccessorIsInLight[i]);
 				}
 				if (((NodeInfo)m_Successors[i]).LightPathNode != null)
@@ -103,7 +103,7 @@ namespace ZENLELIO.MTB.MicControl
 			get
 			{
 				// Only booleans may be stored in this list, or the typed array conversion throws.
-				return (bool[])m_SuccessorIsInLight.ToArray(Type.GetType("System.Boolean"));
+				return (bool[])m_SuccessorIsInLight.ToArray(typeof(bool));
 			}
 		}
 		#endregion

@@ -254,7 +254,6 @@ namespace ZENLELIO.MTB.MicControl
                 if (children.Count > 0)
                     m_WavelengthAreas = new MTBReflectorWavelengthArea[children.Count];
                 int i = 0;
-                MTBReflectorWavelengthArea wa;
                 string sVal;
                 foreach (XmlNode nodeArea in children)
                 {
@@ -277,8 +276,7 @@ namespace ZENLELIO.MTB.MicControl
                     sVal = nodeArea["EmissionHigh"].InnerXml;
                     emhi = short.Parse(sVal.Length == 0 ? "0" : sVal);
 
-                    wa = new MTBReflectorWavelengthArea(exlo, exhi, bs, emlo, emhi);
-                    m_WavelengthAreas[i++] = wa;
+                    m_WavelengthAreas[i++] = new MTBReflectorWavelengthArea(exlo, exhi, bs, emlo, emhi);
                 }
             }
             catch (Exception exc)
@@ -287,34 +285,32 @@ namespace ZENLELIO.MTB.MicControl
                 // names the reflector and keeps the original exception as the inner one.
                 throw new Api.MTBException(MTBResource.Instance.GetResString("errConfigFile"), Api.MTBExceptionCode.ConfigInvalid, exc, "Reflector \"" + Name + "\"");
             }
+            // This part runs only after a successful parse, because the catch always throws.
+            // The comparison happens only when an earlier object is supplied and no change has
+            // been flagged yet, and the cast requires that object to be a reflector.
+            if (toCompare != null && !m_ConfigurationHasChanged)
             {
-                // This block runs only after a successful parse, because the catch always throws.
-                // The comparison happens only when an earlier object is supplied and no change has
-                // been flagged yet, and the cast requires that object to be a reflector.
-                if (toCompare != null && !m_ConfigurationHasChanged)
+                MTBCtrlReflector reflectorCtrl = (MTBCtrlReflector)toCompare;
+                // Areas on one side only, or for example 2 areas against 3, marks a change at
+                // once. With equal counts, areas are compared pairwise by value, and the first
+                // mismatch sets the flag and ends the loop.
+                if (m_WavelengthAreas == null || reflectorCtrl.m_WavelengthAreas == null)
+                    m_ConfigurationHasChanged = m_WavelengthAreas != reflectorCtrl.m_WavelengthAreas;
+                else if (m_WavelengthAreas.Length != reflectorCtrl.m_WavelengthAreas.Length)
+                    m_ConfigurationHasChanged = true;
+                else
                 {
-                    MTBCtrlReflector reflectorCtrl = (MTBCtrlReflector)toCompare;
-                    // Areas on one side only, or for example 2 areas against 3, marks a change at
-                    // once. With equal counts, areas are compared pairwise by value, and the first
-                    // mismatch sets the flag and ends the loop.
-                    if (m_WavelengthAreas == null || reflectorCtrl.m_WavelengthAreas == null)
-                        m_ConfigurationHasChanged = m_WavelengthAreas != reflectorCtrl.m_WavelengthAreas;
-                    else if (m_WavelengthAreas.Length != reflectorCtrl.m_WavelengthAreas.Length)
-                        m_ConfigurationHasChanged = true;
-                    else
-                    {
-                        for (int wa = 0; wa < m_WavelengthAreas.Length; wa++)
-                            if (m_WavelengthAreas[wa] != reflectorCtrl.m_WavelengthAreas[wa])
-                            {
-                                m_ConfigurationHasChanged = true;
-                                break;
-                            }
-                    }
+                    for (int index = 0; index < m_WavelengthAreas.Length; index++)
+                        if (m_WavelengthAreas[index] != reflectorCtrl.m_WavelengthAreas[index])
+                        {
+                            m_ConfigurationHasChanged = true;
+                            break;
+                        }
                 }
-                if (ClientLayer.MTBConnectionCenter.MTBTraceSwitch.TraceVerbose)
-                {
-                    System.Diagnostics.Trace.Unindent();
-                }
+            }
+            if (ClientLayer.MTBConnectionCenter.MTBTraceSwitch.TraceVerbose)
+            {
+                System.Diagnostics.Trace.Unindent();
             }
         }
         #endregion

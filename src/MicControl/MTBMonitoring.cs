@@ -193,7 +193,6 @@ namespace ZENLELIO.MTB.MicControl
 				lock (m_Monitors.SyncRoot)
 				{
 					m_Monitors.Remove(monitorID);
-					int count = m_Monitors.Count;
 				} // of locked area
 			}
 			public void Stop()
