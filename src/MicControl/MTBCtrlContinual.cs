@@ -19,7 +19,7 @@ namespace ZENLELIO.MTB.MicControl
 		protected int m_MaxADDeviation;
 		protected int m_TypADDeviation;
 		protected int m_ExplicitStepWidth = 1;
-		protected MTBLimits m_IsOnLimit = 0;
+		protected MTBLimits m_IsOnLimit = MTBLimits.NONE;
 
 		protected MTBScales m_PositionScales = new MTBScales();
 		protected string m_PositionDefaultUnit = string.Empty;
@@ -252,7 +252,7 @@ namespace ZENLELIO.MTB.MicControl
 
 				case MTBMotorization.BOOL:
 					// BOOL motorization cannot take a continuous position, so any call throws.
-					throw new MTBException(MTBResource.Instance.GetResString("errPositionSet"), unchecked((MTBExceptionCode) 0x8004100F));
+					throw new MTBException(MTBResource.Instance.GetResString("errPositionSet"), MTBExceptionCode.kPositionSetNotPossible);
 					
 				case MTBMotorization.CAN29:
 					if (position == m_Position)
@@ -272,16 +272,16 @@ namespace ZENLELIO.MTB.MicControl
 		/// </summary>
 		public Hashtable GetScaledPositions (int position)
 		{
-			Hashtable names = new Hashtable();
+			Hashtable positions = new Hashtable();
 
 			// The table holds one entry per configured unit key, each with the raw position
 			// converted into that unit.
 			for (int cnt = 0; cnt < m_PositionScales.Count; cnt++)
 			{
 				double val = m_PositionScales.GetByIndex(cnt).GetScaledValue(position);
-				names.Add (m_PositionScales.GetKey(cnt), val);
+				positions.Add (m_PositionScales.GetKey(cnt), val);
 			}
-			return names;
+			return positions;
 		}
 
 		public int GetPositionADValue(double position, string unit,MTBCmdSetModes mode)
@@ -302,19 +302,19 @@ namespace ZENLELIO.MTB.MicControl
 				}
 				else
 				{
-					int targetPosition;
+					int actualPosition;
 					// While monitoring, m_Position is kept current by events, so the device is not
 					// queried.
 					if (IsMonitoring)
 					{
-						targetPosition = m_Position;
+						actualPosition = m_Position;
 					}
 					else
 					{
-						targetPosition = ReadPosition();
+						actualPosition = ReadPosition();
 					}
 
-					refPosition = this.m_PositionScales[unit].GetScaledValue(targetPosition);
+					refPosition = this.m_PositionScales[unit].GetScaledValue(actualPosition);
 				}
 
 				// correct absolute position with offset (deltaPos)
@@ -437,10 +437,10 @@ namespace ZENLELIO.MTB.MicControl
 			{
 
 				//read wait time
-				XmlNode xmlclone = node["SettleWaitTime"];
-				if (xmlclone != null)
+				XmlNode xmlnode = node["SettleWaitTime"];
+				if (xmlnode != null)
 				{
-					m_SettleWaitTime = double.Parse(xmlclone.InnerXml, System.Globalization.CultureInfo.InvariantCulture);
+					m_SettleWaitTime = double.Parse(xmlnode.InnerXml, System.Globalization.CultureInfo.InvariantCulture);
 					// A negative wait time falls back to 1 (second, per the field comment). Zero
 					// is kept.
 					if (m_SettleWaitTime < 0)
@@ -456,28 +456,28 @@ namespace ZENLELIO.MTB.MicControl
 
 				// read additional informations from CTRL section positions
 				// ( although "PositionScale" is a section of MOT, AD deviation is only used by CTRL)
-				xmlclone = xmlscales["ADRange"];
+				xmlnode = xmlscales["ADRange"];
 
 				// ADRange with MaxDeviation and TypDeviation is mandatory. A missing node or
 				// attribute throws, and the catch below wraps that as a config-file error.
-				string msg = xmlclone.Attributes["MaxDeviation"].InnerXml;
-				this.m_MaxADDeviation = Int32.Parse(msg);	
+				string sVal = xmlnode.Attributes["MaxDeviation"].InnerXml;
+				this.m_MaxADDeviation = Int32.Parse(sVal);	
 
-				msg = xmlclone.Attributes["TypDeviation"].InnerXml;
-				this.m_TypADDeviation = Int32.Parse(msg);	
+				sVal = xmlnode.Attributes["TypDeviation"].InnerXml;
+				this.m_TypADDeviation = Int32.Parse(sVal);	
 
 				// optional explicit step width for position devices that ignore low order bits
-				if (xmlclone.Attributes["StepWidth"] != null)
+				if (xmlnode.Attributes["StepWidth"] != null)
 				{
-					msg = xmlclone.Attributes["StepWidth"].InnerXml;
-					this.m_ExplicitStepWidth = Int32.Parse(msg);
+					sVal = xmlnode.Attributes["StepWidth"].InnerXml;
+					this.m_ExplicitStepWidth = Int32.Parse(sVal);
 				}
 
 				// read invert information, multiply to scale factor, if wanted (default: not wanted)
-				xmlclone = node["InvertDirection"];
-				if (xmlclone != null)
+				xmlnode = node["InvertDirection"];
+				if (xmlnode != null)
 				{
-					this.m_InvertDirectionWanted = Boolean.Parse(xmlclone.InnerXml);
+					this.m_InvertDirectionWanted = Boolean.Parse(xmlnode.InnerXml);
 					// Inversion is simulated only if the hardware cannot invert by itself. The -1
 					// flag is then handed to the scales and to the limit swapping.
 					if (!m_HasInvertDirection && m_InvertDirectionWanted)
@@ -492,7 +492,7 @@ namespace ZENLELIO.MTB.MicControl
 				// it.
 				if(m_PositionScales.Count == 0) 
 				{
-					throw new MTBException(MTBResource.Instance.GetResString("errDefaultScale"), unchecked((MTBExceptionCode) 0x8004100E), new object[]{m_ID});
+					throw new MTBException(MTBResource.Instance.GetResString("errDefaultScale"), MTBExceptionCode.kDefaultScaleNotDefined, new object[]{m_ID});
 					
 				}
 
@@ -503,7 +503,7 @@ namespace ZENLELIO.MTB.MicControl
 			}
 			catch(Exception ex)
 			{
-				throw new MTBException(MTBResource.Instance.GetResString("errConfigFile"), unchecked((MTBExceptionCode) 0x80041003), ex, new object[] {"Continual \"" + this.Name + "\""});
+				throw new MTBException(MTBResource.Instance.GetResString("errConfigFile"), MTBExceptionCode.kInvalidConfigFile, ex, new object[] {"Continual \"" + this.Name + "\""});
 			}
 
 			// The configuration is flagged as changed when the default unit or the simulated
@@ -634,7 +634,7 @@ namespace ZENLELIO.MTB.MicControl
 			// refuse any lock.
 			if (IsLockedForOtherClient(clientID))
 			{
-				throw new MTBException(MTBResource.Instance.GetResString("errWrongLockingID"), unchecked((MTBExceptionCode) 0x80041007));
+				throw new MTBException(MTBResource.Instance.GetResString("errWrongLockingID"), MTBExceptionCode.kWrongLockingID);
 			}
 
 			int intposition = GetPositionADValue(position, unit, mode);
@@ -646,7 +646,7 @@ namespace ZENLELIO.MTB.MicControl
 		{
 			if (IsLockedForOtherClient(clientID))
 			{
-				throw new MTBException(MTBResource.Instance.GetResString("errWrongLockingID"), unchecked((MTBExceptionCode) 0x80041007));
+				throw new MTBException(MTBResource.Instance.GetResString("errWrongLockingID"), MTBExceptionCode.kWrongLockingID);
 			}
 
 			int intposition = GetPositionADValue(position, unit, mode);
@@ -658,7 +658,7 @@ namespace ZENLELIO.MTB.MicControl
 		{
 			if (IsLocked)
 			{
-				throw new MTBException(MTBResource.Instance.GetResString("errLocked"), unchecked((MTBExceptionCode) 0x80041008));
+				throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.kLocked);
 			}
 
 			int intposition = GetPositionADValue(position, unit, mode);
@@ -670,7 +670,7 @@ namespace ZENLELIO.MTB.MicControl
 		{
 			if (IsLocked)
 			{
-				throw new MTBException(MTBResource.Instance.GetResString("errLocked"), unchecked((MTBExceptionCode) 0x80041008));
+				throw new MTBException(MTBResource.Instance.GetResString("errLocked"), MTBExceptionCode.kLocked);
 			}
 
 			int intposition = GetPositionADValue(position, unit, mode);

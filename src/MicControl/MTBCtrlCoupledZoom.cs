@@ -90,9 +90,9 @@ namespace ZENLELIO.MTB.MicControl
 			}
 
 			base.InitFromXML (node, toCompare);
-			MTBCtrlCoupledZoom to = null;
+			MTBCtrlCoupledZoom compareZoom = null;
 			if (toCompare != null) {
-				to = (MTBCtrlCoupledZoom)toCompare;
+				compareZoom = (MTBCtrlCoupledZoom)toCompare;
 			}
 
 			try {
@@ -116,7 +116,7 @@ namespace ZENLELIO.MTB.MicControl
 				m_ObservationZoom = (MTBCtrlServo)Activator.CreateInstance (ctrlType, args);
 				MTBCtrlComponent toComp = null;
 				if (toCompare != null) {
-					toComp = to.m_ObservationZoom;
+					toComp = compareZoom.m_ObservationZoom;
 				}
 				// When re-reading a configuration, each child is compared with the matching child
 				// of the old instance so it can flag its own changes.
@@ -137,7 +137,7 @@ namespace ZENLELIO.MTB.MicControl
 							  );  
 				m_IlluminationZoom = (MTBCtrlServo)Activator.CreateInstance (ctrlType, args);
 				if (toCompare != null) {
-					toComp = to.m_IlluminationZoom;
+					toComp = compareZoom.m_IlluminationZoom;
 				}
 				m_IlluminationZoom.InitFromXML (illZoomNode, toComp);
 				m_Device.AddComponent (m_IlluminationZoom);
@@ -229,12 +229,12 @@ namespace ZENLELIO.MTB.MicControl
 
 		public override bool Unlock(string clientID)
 		{
-			bool val1 = base.Unlock(clientID);
-			bool val2 = m_ObservationZoom.Unlock(clientID);
-			bool val3 = m_IlluminationZoom.Unlock(clientID);
+			bool baseUnlocked = base.Unlock(clientID);
+			bool observationUnlocked = m_ObservationZoom.Unlock(clientID);
+			bool illuminationUnlocked = m_IlluminationZoom.Unlock(clientID);
 			// Non-short-circuit OR so all three unlocks always run; true if any of them released a
 			// lock.
-			return (val1 | val2 | val3);
+			return (baseUnlocked | observationUnlocked | illuminationUnlocked);
 		}
 
 		#endregion
@@ -257,16 +257,14 @@ namespace ZENLELIO.MTB.MicControl
 		public IMTBCoupledZoomZoom ObservationZoom
 		{
 			get {
-				// These casts throw if the configured servo class does not implement
-				// IMTBCoupledZoomZoom.
-				return (IMTBCoupledZoomZoom)m_ObservationZoom;
+				return m_ObservationZoom;
 			}
 		}
 
 		public IMTBCoupledZoomZoom IlluminationZoom
 		{
 			get {
-				return (IMTBCoupledZoomZoom)m_IlluminationZoom;
+				return m_IlluminationZoom;
 			}
 		}
 

@@ -316,7 +316,7 @@ namespace ZENLELIO.MTB.MicControl
 			if (index < 0)
 				return;
 			BusyState saveIsBusy;
-			bool saveBusy;
+			bool newBusy;
 			lock (m_ComponentIsBusy.SyncRoot)
 			{
 				saveIsBusy = m_ComponentIsBusy[index];
@@ -324,9 +324,9 @@ namespace ZENLELIO.MTB.MicControl
 				// Computes the device busy state as it would be with the new value, then restores
 				// the old value so that OnMTBBusyChanged runs against the previous state before
 				// the new one is stored.
-				saveBusy = IsBusy;
+				newBusy = IsBusy;
 				m_ComponentIsBusy[index] = saveIsBusy;
-				OnMTBBusyChanged(saveBusy);
+				OnMTBBusyChanged(newBusy);
 				m_ComponentIsBusy[index] = isBusy;
 				((MTBCtrlBase)m_Components[ID]).OnMTBBusyChanged((isBusy != BusyState.NotBusy));
 				((MTBCtrlBase)m_Components[ID]).IsBusyState = isBusy;
@@ -344,10 +344,10 @@ namespace ZENLELIO.MTB.MicControl
             bool devError = false;
 
             //get a system mutex that allows threads in other applications to synchronize with this one
-            Mutex m_SysMutex = new Mutex(false, "MTBServerDeviceAllocator");
+            Mutex sysMutex = new Mutex(false, "MTBServerDeviceAllocator");
 
             //wait on this mutex with a timeout
-            bool mutexAcquired = m_SysMutex.WaitOne(10000, false);
+            bool mutexAcquired = sysMutex.WaitOne(10000, false);
             if (!mutexAcquired)
                 devError = true;        //device could not be allocated
 
@@ -400,8 +400,8 @@ namespace ZENLELIO.MTB.MicControl
             // The mutex is released only when WaitOne succeeded, because releasing a mutex this
             // thread does not own throws.
             if (mutexAcquired)
-                m_SysMutex.ReleaseMutex();
-            m_SysMutex.Close();
+                sysMutex.ReleaseMutex();
+            sysMutex.Close();
             return !devError;
         }
 
@@ -412,12 +412,12 @@ namespace ZENLELIO.MTB.MicControl
                 return;
 
             //get a system mutex that allows threads in other applications to synchronize with this one
-            Mutex m_SysMutex = new Mutex(false, "MTBServerDeviceAllocator");
+            Mutex sysMutex = new Mutex(false, "MTBServerDeviceAllocator");
 
             //wait on this mutex with a timeout
-            if (!m_SysMutex.WaitOne(10000, false))
+            if (!sysMutex.WaitOne(10000, false))
             {
-                m_SysMutex.Close();
+                sysMutex.Close();
                 return;        //device could not be released
             }
 
@@ -447,8 +447,8 @@ namespace ZENLELIO.MTB.MicControl
                 if (view != null)
                     view.Dispose();
             }
-            m_SysMutex.ReleaseMutex();
-            m_SysMutex.Close();
+            sysMutex.ReleaseMutex();
+            sysMutex.Close();
         }
 
 		/// <summary>
@@ -589,7 +589,7 @@ namespace ZENLELIO.MTB.MicControl
 				//Port
 				string PortType	= node.Attributes["PortType"].InnerXml;
 				string PortNo	= node.Attributes["PortNo"].InnerXml;
-				string PortBaud = node.Attributes["PortBaudAddr"].InnerXml;
+				string PortBaudAddr = node.Attributes["PortBaudAddr"].InnerXml;
 				string RTSCTS	= node.Attributes["RTSCTS"].InnerXml;
 				string RS232Sett = string.Empty;
 
@@ -606,7 +606,7 @@ namespace ZENLELIO.MTB.MicControl
 						m_PortType = CZCom_PortType.eCZCom_PortType_RS232;
 						// For RS232 the PortBaudAddr attribute holds the baud rate; for USB,
 						// USBHID and Ethernet it holds the port address.
-						m_PortBaud = Int32.Parse(PortBaud);
+						m_PortBaud = Int32.Parse(PortBaudAddr);
 						//Parse RS232 settings
 						if (RS232Sett.Length > 0)
 						{
@@ -665,18 +665,18 @@ namespace ZENLELIO.MTB.MicControl
 						//USB connection
 						m_PortType = CZCom_PortType.eCZCom_PortType_USB;
 						m_RTSCTS = Boolean.Parse (RTSCTS);
-						m_PortAddr = PortBaud;
+						m_PortAddr = PortBaudAddr;
 						break;
 					case "USBHID":
 						//USBHID connection
 						m_PortType = CZCom_PortType.eCZCom_PortType_USB_HID;
 						m_RTSCTS = Boolean.Parse (RTSCTS);
-						m_PortAddr = PortBaud;
+						m_PortAddr = PortBaudAddr;
 						break;
 					case "Ethernet":
 						//network connection
 						m_PortType = CZCom_PortType.eCZCom_PortType_Ethernet;
-						m_PortAddr = PortBaud;
+						m_PortAddr = PortBaudAddr;
 						break;
 					case "None":
 						m_PortType = CZCom_PortType.eCZCom_PortType_None;
@@ -719,12 +719,7 @@ namespace ZENLELIO.MTB.MicControl
 				XmlNode XmlComps = node["Components"];
 				if(XmlComps != null)
 				{
-					string Class;
-					Type clType;
 					object [] InArgs = {this}; 
-					MTBCtrlComponent MTBComp;
-					MTBCtrlComponent compareMicComp;
-					string id;
 					//Initialize components
 					foreach(XmlNode XmlComp in XmlComps.SelectNodes("Component"))
 					{
@@ -736,14 +731,14 @@ namespace ZENLELIO.MTB.MicControl
 							if (active != null)
 								if(!Boolean.Parse (active.InnerXml))
 									continue;
-							Class  	= XmlComp.Attributes["Class"].InnerXml;
-							clType 	= Type.GetType(string.Format("ZENLELIO.MTB.MicControl.{0}, MicControl, Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488", Class, Assembly.GetExecutingAssembly().GetName().Version), true);
-							MTBComp = (MTBCtrlComponent)Activator.CreateInstance(clType, InArgs);
+							string Class  	= XmlComp.Attributes["Class"].InnerXml;
+							Type clType 	= Type.GetType(string.Format("ZENLELIO.MTB.MicControl.{0}, MicControl, Version={1}, Culture=neutral, PublicKeyToken=39820acb30580488", Class, Assembly.GetExecutingAssembly().GetName().Version), true);
+							MTBCtrlComponent MTBComp = (MTBCtrlComponent)Activator.CreateInstance(clType, InArgs);
 
-							compareMicComp = null;
+							MTBCtrlComponent compareMicComp = null;
 							if (toCompare != null)
 							{
-								id = XmlComp.Attributes["MTBId"].InnerXml;
+								string id = XmlComp.Attributes["MTBId"].InnerXml;
 								// A component that is new in this configuration marks it as
 								// changed; components that were removed are not detected here.
 								if((compareMicComp = (MTBCtrlComponent)compareDevice.m_Components[id]) == null)
@@ -807,7 +802,7 @@ namespace ZENLELIO.MTB.MicControl
 			}
 
 			//get application name and version
-			if(ApplicationVersion == 0 && ApplicationVersion == 0)
+			if(ApplicationVersion == 0)
 			{
 				m_ConfigurationHasChanged = true;
 				TraceConfigChanged("ApplicationVersion", m_ApplicationVersionString, "!=0.0");

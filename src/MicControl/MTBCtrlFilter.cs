@@ -64,10 +64,10 @@ namespace ZENLELIO.MTB.MicControl
 			{
 				// The cast sits outside the try block, so a toCompare of another class raises
 				// InvalidCastException directly rather than MTBException.
-				MTBCtrlFilter toCompare1 = (MTBCtrlFilter)toCompare; //little speed enhanchement
+				MTBCtrlFilter compareElement = (MTBCtrlFilter)toCompare; //little speed enhanchement
 				// Exact double comparison: "0.5" and "0.50" parse to the same value and count as
 				// unchanged.
-				if (m_Transmission != toCompare1.m_Transmission) m_ConfigurationHasChanged = true;
+				if (m_Transmission != compareElement.m_Transmission) m_ConfigurationHasChanged = true;
 			}
 			if (Tracer.MTBTraceSwitch.TraceVerbose) { Trace.Unindent(); }
 		}
@@ -129,9 +129,9 @@ namespace ZENLELIO.MTB.MicControl
 			// The splitting ratio and both successor IDs take part in this comparison.
 			if (toCompare != null && !m_ConfigurationHasChanged)
 			{
-				MTBCtrlBeamSplitter toCompare1 = (MTBCtrlBeamSplitter)toCompare; //little speed enhancement
-				if (m_SplittingRatioSuccessor1 != toCompare1.m_SplittingRatioSuccessor1
-					|| m_Successor1ID != toCompare1.m_Successor1ID || m_Successor2ID != toCompare1.m_Successor2ID) m_ConfigurationHasChanged = true;
+				MTBCtrlBeamSplitter compareElement = (MTBCtrlBeamSplitter)toCompare; //little speed enhancement
+				if (m_SplittingRatioSuccessor1 != compareElement.m_SplittingRatioSuccessor1
+					|| m_Successor1ID != compareElement.m_Successor1ID || m_Successor2ID != compareElement.m_Successor2ID) m_ConfigurationHasChanged = true;
 			}
 			if (Tracer.MTBTraceSwitch.TraceVerbose) { Trace.Unindent(); }
 		}
@@ -202,8 +202,8 @@ namespace ZENLELIO.MTB.MicControl
 
 			if (toCompare != null && !m_ConfigurationHasChanged)
 			{
-				MTBCtrlColorBeamSplitter toCompare1 = (MTBCtrlColorBeamSplitter)toCompare; //little speed enhancement
-				if (m_Successor1ID != toCompare1.m_Successor1ID || m_Successor2ID != toCompare1.m_Successor2ID) m_ConfigurationHasChanged = true;
+				MTBCtrlColorBeamSplitter compareElement = (MTBCtrlColorBeamSplitter)toCompare; //little speed enhancement
+				if (m_Successor1ID != compareElement.m_Successor1ID || m_Successor2ID != compareElement.m_Successor2ID) m_ConfigurationHasChanged = true;
 			}
 			if (Tracer.MTBTraceSwitch.TraceVerbose) { Trace.Unindent(); }
 		}
@@ -260,10 +260,10 @@ namespace ZENLELIO.MTB.MicControl
 
 			if (toCompare != null && !m_ConfigurationHasChanged)
 			{
-				MTBCtrlMirror toCompare1 = (MTBCtrlMirror)toCompare; //little speed enhancement
+				MTBCtrlMirror compareElement = (MTBCtrlMirror)toCompare; //little speed enhancement
 				// String inequality is ordinal and case-sensitive, so "Port1" against "port1"
 				// marks the configuration as changed.
-				if (m_SuccessorID != toCompare1.m_SuccessorID) m_ConfigurationHasChanged = true;
+				if (m_SuccessorID != compareElement.m_SuccessorID) m_ConfigurationHasChanged = true;
 			}
 			if (Tracer.MTBTraceSwitch.TraceVerbose) { Trace.Unindent(); }
 		}
@@ -313,8 +313,8 @@ namespace ZENLELIO.MTB.MicControl
 
 			if (toCompare != null && !m_ConfigurationHasChanged)
 			{
-				MTBCtrlFrontLens toCompare1 = (MTBCtrlFrontLens)toCompare; //little speed enhancement
-				if (m_SwungIn != toCompare1.m_SwungIn) m_ConfigurationHasChanged = true;
+				MTBCtrlFrontLens compareElement = (MTBCtrlFrontLens)toCompare; //little speed enhancement
+				if (m_SwungIn != compareElement.m_SwungIn) m_ConfigurationHasChanged = true;
 			}
 			if (Tracer.MTBTraceSwitch.TraceVerbose) { Trace.Unindent(); }
 		}
@@ -371,8 +371,8 @@ namespace ZENLELIO.MTB.MicControl
 
 			if (toCompare != null && !m_ConfigurationHasChanged)
 			{
-				MTBCtrlRLTLSwitchState toCompare1 = (MTBCtrlRLTLSwitchState)toCompare; //little speed enhancement
-				if (m_State != toCompare1.m_State) m_ConfigurationHasChanged = true;
+				MTBCtrlRLTLSwitchState compareElement = (MTBCtrlRLTLSwitchState)toCompare; //little speed enhancement
+				if (m_State != compareElement.m_State) m_ConfigurationHasChanged = true;
 			}
 			if (Tracer.MTBTraceSwitch.TraceVerbose) { Trace.Unindent(); }
 		}
@@ -422,9 +422,9 @@ namespace ZENLELIO.MTB.MicControl
 
 			if (toCompare != null && !m_ConfigurationHasChanged)
 			{
-				MTBCtrlComponentID toCompare1 = (MTBCtrlComponentID)toCompare; //little speed enhancement
+				MTBCtrlComponentID compareElement = (MTBCtrlComponentID)toCompare; //little speed enhancement
 				// Ordinal comparison, so any difference in case or whitespace counts as a change.
-				if (m_ComponentID != toCompare1.m_ComponentID) m_ConfigurationHasChanged = true;
+				if (m_ComponentID != compareElement.m_ComponentID) m_ConfigurationHasChanged = true;
 			}
 			if (Tracer.MTBTraceSwitch.TraceVerbose) { Trace.Unindent(); }
 		}
@@ -479,10 +479,10 @@ namespace ZENLELIO.MTB.MicControl
 
 			if (toCompare != null && !m_ConfigurationHasChanged)
 			{
-				MTBCtrlObservationMode toCompare1 = (MTBCtrlObservationMode)toCompare; //little speed enhancement
+				MTBCtrlObservationMode compareElement = (MTBCtrlObservationMode)toCompare; //little speed enhancement
 				// Reads the other element's value through its Mode property, which returns the
 				// same field.
-				if (m_Mode != toCompare1.Mode) m_ConfigurationHasChanged = true;
+				if (m_Mode != compareElement.Mode) m_ConfigurationHasChanged = true;
 			}
 			if (Tracer.MTBTraceSwitch.TraceVerbose) { Trace.Unindent(); }
 		}
@@ -536,8 +536,8 @@ namespace ZENLELIO.MTB.MicControl
 
 			if (toCompare != null && !m_ConfigurationHasChanged)
 			{
-				MTBCtrlOnOffSwitchState toCompare1 = (MTBCtrlOnOffSwitchState)toCompare; //little speed enhancement
-				if (m_State != toCompare1.m_State) m_ConfigurationHasChanged = true;
+				MTBCtrlOnOffSwitchState compareElement = (MTBCtrlOnOffSwitchState)toCompare; //little speed enhancement
+				if (m_State != compareElement.m_State) m_ConfigurationHasChanged = true;
 			}
 			if (Tracer.MTBTraceSwitch.TraceVerbose) { Trace.Unindent(); }
 		}
@@ -607,17 +607,17 @@ namespace ZENLELIO.MTB.MicControl
 
 			if (toCompare != null && !m_ConfigurationHasChanged)
 			{
-				MTBCtrlEmissionFilter toCompare1 = (MTBCtrlEmissionFilter)toCompare; //little speed enhancement
+				MTBCtrlEmissionFilter compareElement = (MTBCtrlEmissionFilter)toCompare; //little speed enhancement
 				// Areas on one side only, or a different count (for example 2 against 3), is a
 				// change without comparing the individual ranges.
-				if (m_WavelengthAreas == null || toCompare1.m_WavelengthAreas == null) m_ConfigurationHasChanged = m_WavelengthAreas != toCompare1.m_WavelengthAreas;
-				else if (m_WavelengthAreas.Length != toCompare1.m_WavelengthAreas.Length) m_ConfigurationHasChanged = true;
+				if (m_WavelengthAreas == null || compareElement.m_WavelengthAreas == null) m_ConfigurationHasChanged = m_WavelengthAreas != compareElement.m_WavelengthAreas;
+				else if (m_WavelengthAreas.Length != compareElement.m_WavelengthAreas.Length) m_ConfigurationHasChanged = true;
 				else
 				{
 					// Walks both arrays in step and stops at the first pair that compares unequal.
 					for (int i = 0; i < m_WavelengthAreas.Length; i++)
 					{
-						if (m_WavelengthAreas [i] != toCompare1.m_WavelengthAreas [i])
+						if (m_WavelengthAreas [i] != compareElement.m_WavelengthAreas [i])
 						{
 							m_ConfigurationHasChanged = true;
 							break;
@@ -645,7 +645,7 @@ namespace ZENLELIO.MTB.MicControl
 			if (m_WavelengthAreas == null) return null;
 			// The index is not range-checked here: a value at or past the count throws
 			// IndexOutOfRangeException, and a negative one does too.
-			return (IMTBEmissionWavelengthArea)m_WavelengthAreas [index];
+			return m_WavelengthAreas [index];
 		}
 
 		#endregion
@@ -834,17 +834,17 @@ namespace ZENLELIO.MTB.MicControl
 
 			if (toCompare != null && !m_ConfigurationHasChanged)
 			{
-				MTBCtrlDichroicBeamSplitter toCompare1 = (MTBCtrlDichroicBeamSplitter)toCompare; //little speed enhancement
+				MTBCtrlDichroicBeamSplitter compareElement = (MTBCtrlDichroicBeamSplitter)toCompare; //little speed enhancement
 				// Wavelengths on one side only, or a different count, counts as a change.
-				if (m_Wavelengths == null || toCompare1.m_Wavelengths == null) m_ConfigurationHasChanged = m_Wavelengths != toCompare1.m_Wavelengths;
-				else if (m_Wavelengths.Length != toCompare1.m_Wavelengths.Length) m_ConfigurationHasChanged = true;
+				if (m_Wavelengths == null || compareElement.m_Wavelengths == null) m_ConfigurationHasChanged = m_Wavelengths != compareElement.m_Wavelengths;
+				else if (m_Wavelengths.Length != compareElement.m_Wavelengths.Length) m_ConfigurationHasChanged = true;
 				else
 				{
 					for (int i = 0; i < m_Wavelengths.Length; i++)
 					{
 						// Uses the value operator defined on MTBDichroicBeamSplitterWavelength, so
 						// two separate objects that both hold 500 compare as equal.
-						if (m_Wavelengths [i] != toCompare1.m_Wavelengths [i])
+						if (m_Wavelengths [i] != compareElement.m_Wavelengths [i])
 						{
 							m_ConfigurationHasChanged = true;
 							break;
@@ -868,7 +868,7 @@ namespace ZENLELIO.MTB.MicControl
 		{
 			if (m_Wavelengths == null) return null;
 			// The index is not checked, so an out-of-range value throws IndexOutOfRangeException.
-			return (IMTBDichroicBeamSplitterWavelength)m_Wavelengths [index];
+			return m_Wavelengths [index];
 		}
 
 		#endregion
@@ -908,9 +908,9 @@ namespace ZENLELIO.MTB.MicControl
 
 			if (toCompare != null && !m_ConfigurationHasChanged)
 			{
-				MTBCtrlAperture toCompare1 = (MTBCtrlAperture)toCompare; //little speed enhancement
+				MTBCtrlAperture compareElement = (MTBCtrlAperture)toCompare; //little speed enhancement
 				// Exact double comparison against the previously loaded diameter.
-				if (m_Diameter != toCompare1.m_Diameter) m_ConfigurationHasChanged = true;
+				if (m_Diameter != compareElement.m_Diameter) m_ConfigurationHasChanged = true;
 			}
 			if (Tracer.MTBTraceSwitch.TraceVerbose) { Trace.Unindent(); }
 		}
